@@ -1,13 +1,14 @@
 using CommunityToolkit.Mvvm.Messaging;
 using RalriVel.Messages;
 using RalriVel.Services;
+#if ANDROID
 using Android.Content.Res;
 using Android.Graphics;
+#endif
 using Microsoft.Maui.Handlers;
 using Microsoft.Maui.Platform;
 using static Microsoft.Maui.Controls.VisualStateManager;
 using Microsoft.Maui.ApplicationModel;
-using RalriVel.Layouts.Widgets.Splash;
 
 namespace RalriVel;
 
@@ -26,6 +27,7 @@ public partial class App : Application {
         _webService = webService;
         _notificationService = notificationService;
 
+#if ANDROID
         // Fix the highlight colour in the Entry control on Android
         EntryHandler.Mapper.AppendToMapping("Entry", (handler, view) => {
             // UserAppTheme is read when the handler maps, so SetTheme must have run first for
@@ -39,6 +41,7 @@ public partial class App : Application {
                 handler.PlatformView.TextCursorDrawable.SetTint(Colors.LightGray.ToPlatform());
             }
         });
+#endif
 
         InitializeComponent();
 

@@ -11,10 +11,10 @@ namespace RalriVel
     {
         /// <summary>
         /// The live and staging hosts swap roles in SetTesting; one is always the base and the
-        /// other the cross endpoint.
+        /// other the cross endpoint. The RALRIVEL_SERVER setting, when given, stands for both.
         /// </summary>
-        private const string _clientURL = "https://client.service.example";
-        private const string _stagingURL = "https://staging.service.example";
+        private static readonly string _clientURL = Environment.GetEnvironmentVariable("RALRIVEL_SERVER") ?? "https://client.service.example";
+        private static readonly string _stagingURL = Environment.GetEnvironmentVariable("RALRIVEL_SERVER") ?? "https://staging.service.example";
 
         string _baseEndpoint;
         string _crossEndpoint;

@@ -1,4 +1,4 @@
-using CommunityToolkit.Maui.Views;
+using IImage = Microsoft.Maui.Graphics.IImage;
 using RalriVel.Infrastructure;
 using RalriVel.Models;
 using RalriVel.Services;

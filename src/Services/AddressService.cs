@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.Messaging;
-using RalriVel.Interfaces;
 using RalriVel.Messages;
 using RalriVel.Models;
 using System.Collections.Concurrent;
@@ -119,7 +118,7 @@ public class AddressService : IAddressService
                 _addrJson = string.Empty;
                 // Responsed is nudged forward so the new state differs from the previous one even
                 // within the same tick.
-                state = new AddressQueryState(WebResult.Process, now, state.Responsed.AddTicks(100), null, [], []);
+                state = new AddressQueryState(WebResult.Process, now, state.Responsed.AddTicks(100), null, [], new Dictionary<int, Address>());
             }
             else
             {

@@ -1,4 +1,3 @@
-using RalriVel.Interfaces;
 using RalriVel.Models;
 
 namespace RalriVel.Services;

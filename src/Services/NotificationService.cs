@@ -100,11 +100,11 @@ public class NotificationService : INotificationService
 
         // Регистрация работы в фоне
 
-        WeakReferenceMessenger.Default.Register<FCMSync>(
+        WeakReferenceMessenger.Default.Register<NotificationService, FCMSync>(
             this,
             (recipient, message) => Task.Run(() => recipient.FCMSync(message.Value))); // Task.Run ОБЯЗАТЕЛЬН
 
-        WeakReferenceMessenger.Default.Register<FCMMessage>(
+        WeakReferenceMessenger.Default.Register<NotificationService, FCMMessage>(
             this,
             (recipient, message) => Task.Run(() => recipient.GetMessage(message.Value))); // Task.Run ОБЯЗАТЕЛЬН
     }

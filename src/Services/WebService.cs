@@ -94,7 +94,7 @@ namespace RalriVel.Services
             string uriCross = $"{GlobalSetting.Instance.BarrierCrossEndpoint}/{id}";
             // The barrier call has no payload, so the work returns null just to fit
             // ProcessTokenAction<T>.
-            return await ProcessTokenAction(async () =>
+            return await ProcessTokenAction<object>(async () =>
             {
                 await _requestProvider
                     .PostAsync(cancelToken, uri, _settingsService.AccessToken, null);
@@ -180,7 +180,7 @@ namespace RalriVel.Services
             string uri =
                 $"{GlobalSetting.Instance.FinancesEndpoint}/AcceptOffer?residentId={residentId}&offerId={offerId}";
 
-            return await ProcessTokenAction(async () =>
+            return await ProcessTokenAction<object>(async () =>
             {
                 await _requestProvider
                     .PostAsync(cancelToken, uri, _settingsService.AccessToken, null);

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.Input;
 using RalriVel.Models;
-using RalriVel.Models.Web;
 using RalriVel.Services;
 using System.Text.Json;
 
@@ -21,7 +20,7 @@ public partial class BalanceViewModel: ViewModels.Base.ViewModelBase
     private bool _showOffer = false;
     private string? _syncSource;
 
-    public BalanceViewModel(IWebService webService, INavigationService navigationService, ISettingsService settingsService) : base(navigationService, settingsService, noNeedReg:false)
+    public BalanceViewModel(IWebService webService, INavigationService navigationService, ISettingsService settingsService) : base(navigationService, settingsService, syncMonitor: false)
     {
         _webService = webService;
     }

@@ -13,7 +13,7 @@ public partial class CardBindingViewModel: ViewModels.Base.ViewModelBase
     static Object locker = new Object();
     private BalanceInfo? _info;
 
-    public CardBindingViewModel(IWebService webService, INavigationService navigationService, ISettingsService settingsService) : base(navigationService, settingsService, noNeedReg: false)
+    public CardBindingViewModel(IWebService webService, INavigationService navigationService, ISettingsService settingsService) : base(navigationService, settingsService, syncMonitor: false)
     {
         _webService = webService;
     }

@@ -41,12 +41,12 @@ namespace RalriVel.ViewModels {
             SyncSource(state);
 
             // subscribe
-            WeakReferenceMessenger.Default.Register<ClaimNewCompleted>(this, (r, m) => {
+            WeakReferenceMessenger.Default.Register<ClaimsViewModel, ClaimNewCompleted>(this, (r, m) => {
                 r.RunWork(() => {
                     r.UpdateClaim(m.Value, true);
                 });
             });
-            WeakReferenceMessenger.Default.Register<ClaimCancelCompleted>(this, (r, m) => {
+            WeakReferenceMessenger.Default.Register<ClaimsViewModel, ClaimCancelCompleted>(this, (r, m) => {
                 r.RunWork(() => {
                     r.UpdateClaim(m.Value);
                 });
@@ -59,7 +59,7 @@ namespace RalriVel.ViewModels {
         /// </summary>
         public override Task InitializeAsync() {
             // subscribe
-            WeakReferenceMessenger.Default.Register<ClaimSyncCompleted>(this, (r, m) => {
+            WeakReferenceMessenger.Default.Register<ClaimsViewModel, ClaimSyncCompleted>(this, (r, m) => {
                 r.RunWork(r.RunSync);
             });
 

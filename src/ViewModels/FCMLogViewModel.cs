@@ -12,7 +12,7 @@ public partial class FCMLogViewModel : ViewModelBase
     {
         _notificationService = notificationService;
 
-        var check = _notificationService.CheckSync(force: false);
+        var check = _notificationService.CheckSync(forceQuery: false);
         _lastSyncResponsed = check.Responsed;
 
         _items = new ObservableRangeCollection<FCMLogItem>(check.SortedList.Select(c => new FCMLogItem(c)));
@@ -53,7 +53,7 @@ public partial class FCMLogViewModel : ViewModelBase
     {
         // Each completed background sync re-reads the service state; registration is undone in
         // DisappearAsync so a hidden page gets no further syncs.
-        WeakReferenceMessenger.Default.Register<NotificationSyncCompleted>(this, (recipient, message) =>
+        WeakReferenceMessenger.Default.Register<FCMLogViewModel, NotificationSyncCompleted>(this, (recipient, message) =>
             recipient.RunWork(() => RunSync()));
 
         await base.InitializeAsync();

@@ -31,7 +31,7 @@ public partial class FinanceViewModel : ViewModelBase
         // AddressSyncCompleted or from returning to the page.
         RunWork(RunSync);
 
-        WeakReferenceMessenger.Default.Register<AddressSyncCompleted>(this, (recipient, message) =>
+        WeakReferenceMessenger.Default.Register<FinanceViewModel, AddressSyncCompleted>(this, (recipient, message) =>
             recipient.RunSync());
     }
 
@@ -53,7 +53,7 @@ public partial class FinanceViewModel : ViewModelBase
     {
         if (IsBusy) return;
 
-        NavigateTo("FindAddress", ("BalanceFilter", new object()));
+        NavigateTo("FindAddress", "BalanceFilter", new object());
     }
 
     [RelayCommand]
@@ -76,7 +76,7 @@ public partial class FinanceViewModel : ViewModelBase
                     if (_addressService.CheckSync().ByIdDict.TryGetValue(id, out var address))
                     {
                         _lastOpentdId = id;
-                        NavigateTo("Balance", ("Address", address));
+                        NavigateTo("Balance", "Address", address);
                     }
                 }
             }
@@ -109,7 +109,7 @@ public partial class FinanceViewModel : ViewModelBase
                 Task.Run(() =>
                 {
                     Task.Delay(200).Wait();
-                    NavigateTo("Balance", ("Address", address));
+                    NavigateTo("Balance", "Address", address);
                 });
 
                 return Task.CompletedTask;

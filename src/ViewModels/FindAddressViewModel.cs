@@ -123,7 +123,7 @@ public partial class FindAddressViewModel : ViewModelBase
         // the caller under "FindAddress".
         if (item?.Id > 0)
         {
-            GoBack((keyFindedAddress, item));
+            GoBack(keyFindedAddress, item);
         }
     }
     #endregion Command

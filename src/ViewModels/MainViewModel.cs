@@ -602,7 +602,7 @@ public partial class MainViewModel : ViewModelBase
                 }
         }
 
-        newTree.Add(new HierarhicalItem(0, null, NumSelector: 3));
+        newTree.Add(new HierarhicalItem(0, null, selector: 3));
         Tree.AddRange(newTree, NotifyCollectionChangedAction.Add);
 
         //Нормализация: раскрываем первый адрес на сервере

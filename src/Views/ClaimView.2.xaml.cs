@@ -10,6 +10,11 @@ namespace RalriVel.Views;
 public partial class ClaimView : ContentPageBase
 {
     /// <summary>
+    /// The page itself, as x:Name gives it in a XAML page.
+    /// </summary>
+    private ContentPage MainPageContainer;
+
+    /// <summary>
     /// Builds the page in code; MainPageContainer is set first because the cancel row binds through
     /// it to reach the page's view model, while everything under the scroll view binds to Claim.
     /// </summary>
@@ -292,21 +297,5 @@ public partial class ClaimView : ContentPageBase
         Grid.SetRow(label, row);
         Grid.SetColumn(label, 1);
         return label;
-    }
-
-    private async void Button_Clicked(object sender, EventArgs e)
-    {
-        // The loading flag is cleared after the catch, so it also drops when sending fails and the
-        // error message is shown.
-        App.SetLoading = true;
-        try
-        {
-            await Back();
-        }
-        catch (Exception ex)
-        {
-            await App.Notification($"{(Claim == null ? "Новая" : "Обновление")} заявка не отправлена. " + ex.Message);
-        }
-        App.SetLoading = false;
     }
 }

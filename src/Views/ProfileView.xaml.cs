@@ -1,4 +1,3 @@
-using CommunityToolkit.Maui.Views;
 using RalriVel.ViewModels;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Xaml;

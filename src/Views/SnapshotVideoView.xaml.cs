@@ -2,6 +2,7 @@ using RalriVel.Models;
 using RalriVel.ViewModels;
 using Microsoft.Maui.Graphics.Platform;
 using System.ComponentModel;
+using IImage = Microsoft.Maui.Graphics.IImage;
 
 namespace RalriVel.Views;
 

@@ -1,0 +1,259 @@
+// Stand-in for MAUI's Android-only host classes (MauiApplication, MauiAppCompatActivity) and the
+// Android members of Essentials' Platform class. As MAUI does on Android, they build the MauiApp,
+// create the window from the App, attach handlers that carry the MauiContext, show the pages Shell
+// navigates to, draw their GraphicsViews once on a stand-in canvas, and map the activity lifecycle
+// to the window's. Nothing is drawn on a screen: each page shown is printed.
+using System.Runtime.CompilerServices;
+using Android.App;
+using Android.Content;
+using Android.OS;
+using Android.Runtime;
+using Android.StandIn;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Controls.Internals;
+using Microsoft.Maui.Dispatching;
+using Microsoft.Maui.Graphics;
+using Microsoft.Maui.Hosting;
+
+namespace Microsoft.Maui
+{
+    public abstract class MauiApplication : Android.App.Application, IPlatformApplication
+    {
+        protected MauiApplication(IntPtr handle, JniHandleOwnership ownership)
+        {
+        }
+
+        protected abstract MauiApp CreateMauiApp();
+
+        public IServiceProvider Services { get; protected set; } = null!;
+
+        public IApplication Application { get; protected set; } = null!;
+
+        public override void OnCreate()
+        {
+            UiThread.Start();
+            DispatcherProvider.SetCurrent(UiThread.Dispatcher.Instance);
+            Android.StandIn.Essentials.Install();
+            UiThread.Invoke(() =>
+            {
+                var mauiApp = CreateMauiApp();
+                Services = mauiApp.Services;
+                IPlatformApplication.Current = this;
+                Application = Services.GetRequiredService<IApplication>();
+                ((Element)Application).Handler = new StandInHandler(new MauiContext(Services));
+            });
+            base.OnCreate();
+        }
+    }
+
+    public class MauiAppCompatActivity : Activity
+    {
+        private readonly ConditionalWeakTable<Page, object> _drawn = new();
+        private MauiContext? _context;
+        private Controls.Window? _window;
+        private Page? _shown;
+        private bool _stopped;
+
+        protected override void OnCreate(Bundle? savedInstanceState)
+        {
+            base.OnCreate(savedInstanceState);
+            UiThread.Invoke(() =>
+            {
+                var platformApp = IPlatformApplication.Current!;
+                _context = new MauiContext(new DialogServices(platformApp.Services));
+                _window = (Controls.Window)platformApp.Application.CreateWindow(new ActivationState(_context));
+                _window.Handler = new StandInHandler(_context);
+                if (_window.Page is Shell shell)
+                {
+                    shell.PropertyChanged += (_, e) =>
+                    {
+                        // The content page of a tab is made when the tab is shown, as Android's
+                        // shell renderer makes it; Shell reports Navigated once the page exists.
+                        if (e.PropertyName == nameof(Shell.CurrentState) && shell.CurrentPage is null)
+                            (shell.CurrentItem?.CurrentItem?.CurrentItem as IShellContentController)?.GetOrCreateContent();
+                    };
+                    shell.Navigated += (_, _) => Show(shell);
+                    shell.Handler = new StandInHandler(_context);
+                }
+                ((IWindow)_window).Created();
+            });
+        }
+
+        protected override void OnResume()
+        {
+            base.OnResume();
+            UiThread.Invoke(() =>
+            {
+                if (_stopped)
+                {
+                    _stopped = false;
+                    ((IWindow)_window!).Resumed();
+                }
+                ((IWindow)_window!).Activated();
+            });
+        }
+
+        protected override void OnPause()
+        {
+            UiThread.Invoke(() =>
+            {
+                ((IWindow)_window!).Deactivated();
+                ((IWindow)_window!).Stopped();
+                _stopped = true;
+            });
+            base.OnPause();
+        }
+
+        /// <summary>
+        /// App links (VIEW intents with data) reach the App as MAUI's Android lifecycle hands them on.
+        /// </summary>
+        protected override void OnNewIntent(Intent? intent)
+        {
+            base.OnNewIntent(intent);
+            if (intent?.Action == Intent.ActionView && intent.Data is not null)
+                UiThread.Post(() => Controls.Application.Current?.SendOnAppLinkRequestReceived(new Uri(intent.Data.ToString())));
+        }
+
+        public override void RunOnUiThread(Action action) => UiThread.Post(action);
+
+        /// <summary>
+        /// Shows Shell's current page as a screen would: the previous page disappears, the new one
+        /// gets a handler, appears and has its GraphicsViews drawn the first time it is shown.
+        /// </summary>
+        private void Show(Shell shell)
+        {
+            var page = shell.CurrentPage;
+            if (ReferenceEquals(page, _shown))
+                return;
+            _shown?.SendDisappearing();
+            _shown = page;
+            if (page is null)
+                return;
+            page.Handler ??= new StandInHandler(_context!);
+            Phone.Print($"page {shell.CurrentState.Location}: {page.GetType().Name}");
+            page.SendAppearing();
+            if (_drawn.TryAdd(page, true))
+            {
+                foreach (var view in page.GetVisualTreeDescendants().OfType<GraphicsView>())
+                    view.Drawable?.Draw(new StandInCanvas(), new RectF(0, 0, 392, 850));
+            }
+        }
+
+        /// <summary>
+        /// The app's services, plus the user's answers to alerts, prompts and action sheets.
+        /// </summary>
+        private sealed class DialogServices(IServiceProvider services) : IServiceProvider
+        {
+            public object? GetService(Type serviceType)
+                => serviceType == typeof(Func<Page, AlertArguments, Task>) ? (Func<Page, AlertArguments, Task>)Alert
+                : serviceType == typeof(Func<Page, ActionSheetArguments, Task>) ? (Func<Page, ActionSheetArguments, Task>)ActionSheet
+                : serviceType == typeof(Func<Page, PromptArguments, Task>) ? (Func<Page, PromptArguments, Task>)Prompt
+                : services.GetService(serviceType);
+
+            private static Task Alert(Page page, AlertArguments args)
+            {
+                var answer = Phone.NextAnswer();
+                var accepted = args.Accept is not null && answer == args.Accept;
+                Record(args.Title, args.Message, accepted ? args.Accept : args.Cancel);
+                args.SetResult(accepted);
+                return Task.CompletedTask;
+            }
+
+            private static Task ActionSheet(Page page, ActionSheetArguments args)
+            {
+                var answer = Phone.NextAnswer() ?? args.Cancel;
+                Record(args.Title, string.Join(" | ", args.Buttons), answer);
+                args.SetResult(answer);
+                return Task.CompletedTask;
+            }
+
+            private static Task Prompt(Page page, PromptArguments args)
+            {
+                var answer = Phone.NextAnswer();
+                Record(args.Title, args.Message, answer ?? args.Cancel);
+                args.SetResult(answer);
+                return Task.CompletedTask;
+            }
+
+            private static void Record(string? title, string? message, string? answer)
+            {
+                Phone.Dialogs.Enqueue($"{title}: {message}");
+                Phone.Print($"dialog '{title}': {message} -> {answer}");
+            }
+        }
+    }
+
+    /// <summary>
+    /// Handler with no platform view; it carries the MauiContext, as MAUI's handlers do.
+    /// </summary>
+    internal sealed class StandInHandler(IMauiContext context) : IViewHandler
+    {
+        private IElement? _view;
+
+        public object? PlatformView => null;
+        public object? ContainerView => null;
+        public bool HasContainer { get => false; set { } }
+        public IMauiContext? MauiContext => context;
+        IElement? IElementHandler.VirtualView => _view;
+        IView? IViewHandler.VirtualView => _view as IView;
+
+        public void SetMauiContext(IMauiContext mauiContext)
+        {
+        }
+
+        public void SetVirtualView(IElement view) => _view = view;
+        public void UpdateValue(string property)
+        {
+        }
+
+        public void Invoke(string command, object? args = null)
+        {
+        }
+
+        public void DisconnectHandler() => _view = null;
+        public Size GetDesiredSize(double widthConstraint, double heightConstraint) => Size.Zero;
+        public void PlatformArrange(Rect frame)
+        {
+        }
+    }
+}
+
+namespace Microsoft.Maui.Graphics
+{
+    /// <summary>
+    /// Stand-in canvas: records drawing and measures text with a fixed average glyph width.
+    /// </summary>
+    public sealed class StandInCanvas() : PictureCanvas(0, 0, 392, 850), ICanvas
+    {
+        public new SizeF GetStringSize(string value, IFont font, float fontSize)
+            => new(value.Length * fontSize * 0.55f, fontSize * 1.2f);
+
+        public new SizeF GetStringSize(string value, IFont font, float fontSize, HorizontalAlignment horizontalAlignment, VerticalAlignment verticalAlignment)
+            => GetStringSize(value, font, fontSize);
+    }
+}
+
+namespace Microsoft.Maui.ApplicationModel
+{
+    public static class PlatformAndroidExtensions
+    {
+        private static Activity? s_currentActivity;
+
+        extension(Platform)
+        {
+            /// <summary>Essentials tracks the resumed activity as the current one.</summary>
+            public static void OnResume(Activity? activity) => s_currentActivity = activity;
+
+            /// <summary>
+            /// Essentials looks at new intents only for web authentication results, which this app
+            /// does not use.
+            /// </summary>
+            public static void OnNewIntent(Intent? intent)
+            {
+            }
+
+            public static Activity? CurrentActivity => s_currentActivity;
+        }
+    }
+}
