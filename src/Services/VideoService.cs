@@ -63,6 +63,7 @@ namespace RalriVel.Services
                 CheckPassword(snapshot);
                 string uri = snapshot.Cam.GetUri(SnapshotApiMethod, CurrResolution);
                 await GetSnapshotBufferAsync(snapshot, uri, token);
+                _settingsService.Storage.SaveRec(snapshot);
                 Trace.WriteLine($"{DateTime.Now:HH:mm:ss.fff} Loaded snapshot: {snapshot?.CameraID ?? 0}, len={snapshot.Length}");
             }
             finally

@@ -35,6 +35,9 @@ namespace Microsoft.Maui
             UiThread.Start();
             DispatcherProvider.SetCurrent(UiThread.Dispatcher.Instance);
             Android.StandIn.Essentials.Install();
+#pragma warning disable CS0612, CS0618 // named font sizes still come from this platform service
+            DependencyService.Register<IFontNamedSizeService, FontNamedSizes>();
+#pragma warning restore CS0612, CS0618
             UiThread.Invoke(() =>
             {
                 var mauiApp = CreateMauiApp();
@@ -183,6 +186,28 @@ namespace Microsoft.Maui
             }
         }
     }
+
+#pragma warning disable CS0612, CS0618
+    /// <summary>
+    /// Android's sizes (sp) for the named font sizes.
+    /// </summary>
+    internal sealed class FontNamedSizes : IFontNamedSizeService
+    {
+        public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) => size switch
+        {
+            NamedSize.Micro => 10,
+            NamedSize.Small => 14,
+            NamedSize.Medium => 17,
+            NamedSize.Large => 22,
+            NamedSize.Body => 16,
+            NamedSize.Caption => 12,
+            NamedSize.Header => 96,
+            NamedSize.Title => 24,
+            NamedSize.Subtitle => 16,
+            _ => 14
+        };
+    }
+#pragma warning restore CS0612, CS0618
 
     /// <summary>
     /// Handler with no platform view; it carries the MauiContext, as MAUI's handlers do.

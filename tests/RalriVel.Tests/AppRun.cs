@@ -28,6 +28,7 @@ public sealed class AppRun : IDisposable
     public static AppRun Start(string? appData = null)
     {
         appData ??= Directory.CreateTempSubdirectory("ralrivel-").FullName;
+        _ = TestServer.Url;
         WeakReferenceMessenger.Default.Reset();
         Environment.SetEnvironmentVariable("RALRIVEL_APPDATA", appData);
         var run = new AppRun(appData);
