@@ -129,9 +129,9 @@ namespace RalriVel.ViewModels {
                         _claimService.CancelClaim(item.Claim);
                     }
                 }
-
-                RunWork(RunSync);
             }
+            // Also on the first open: a sync that finished before the page appeared is applied.
+            RunWork(RunSync);
 
             return base.InitializeAsync();
         }
@@ -147,6 +147,8 @@ namespace RalriVel.ViewModels {
         private void Sync() {
             IncermentSyncRotate();
 
+            // Pull to refresh asks the server at once, not only when the next query is due.
+            _claimService.CheckSync(true);
             RunWork(RunSync);
             // The spinner is reset right away; RunSync only queues the work on the main thread and
             // does not wait for it to finish.

@@ -55,6 +55,8 @@ public partial class FCMLogViewModel : ViewModelBase
         // DisappearAsync so a hidden page gets no further syncs.
         WeakReferenceMessenger.Default.Register<FCMLogViewModel, NotificationSyncCompleted>(this, (recipient, message) =>
             recipient.RunWork(() => RunSync()));
+        // A sync that finished before the page appeared is applied too.
+        RunWork(() => RunSync());
 
         await base.InitializeAsync();
     }

@@ -77,9 +77,11 @@ public partial class MainViewModel : ViewModelBase
         else
         {
             // On first appearance the tree was built by the constructor, so the view only needs to
-            // restore the saved scroll position.
+            // restore the saved scroll position and apply a server answer that came before it
+            // appeared.
             if (_state.TopIndex > 0)
                 WeakReferenceMessenger.Default.Send(new ScrollToAddress(_state.TopIndex));
+            RunWork(RunSync);
         }
         return base.InitializeAsync();
     }
@@ -156,6 +158,8 @@ public partial class MainViewModel : ViewModelBase
     {
         IncermentSyncRotate();
         RunWork(() => RefreshCamsByScroll(_firstIndex, _lastIndex, true));
+        // Pull to refresh asks the server at once, not only when the next query is due.
+        _addressService.CheckSync(true);
         RunWork(RunSync);
         // The refresh spinner is cleared at once, because the work itself runs in the background.
         IsRefreshing = false;

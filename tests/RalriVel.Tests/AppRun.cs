@@ -1,6 +1,5 @@
 using Android.Runtime;
 using Android.StandIn;
-using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Extensions.DependencyInjection;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
