@@ -116,7 +116,7 @@ public partial class App : Application {
         }
         else {
             // default - do we have a system theme?
-            if (Application.Current.RequestedTheme == AppTheme.Dark) {
+            if (Application.Current.PlatformAppTheme == AppTheme.Dark) {
                 Application.Current.UserAppTheme = AppTheme.Dark;
             } else {
                 Application.Current.UserAppTheme = AppTheme.Light;

@@ -47,7 +47,7 @@ namespace RalriVel.ViewModels
                     {
                         0 => AppTheme.Dark,
                         1 => AppTheme.Light,
-                         _ => Application.Current.RequestedTheme == AppTheme.Dark ? AppTheme.Dark : AppTheme.Light,
+                         _ => Application.Current.PlatformAppTheme == AppTheme.Dark ? AppTheme.Dark : AppTheme.Light,
                     };
                 });
             }

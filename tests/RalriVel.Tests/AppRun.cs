@@ -1,6 +1,8 @@
 using Android.Runtime;
 using Android.StandIn;
+using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
+using RalriVel.MigrationHelpers;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -22,13 +24,15 @@ public sealed class AppRun : IDisposable
     public MainActivity Activity { get; private set; } = null!;
 
     /// <summary>
-    /// A new app process: messenger registrations of an earlier run are gone.
+    /// A new app process: messenger registrations and the legacy store read by an earlier run are
+    /// gone.
     /// </summary>
     public static AppRun Start(string? appData = null)
     {
         appData ??= Directory.CreateTempSubdirectory("ralrivel-").FullName;
         _ = TestServer.Url;
         WeakReferenceMessenger.Default.Reset();
+        typeof(LegacyApplication).GetField("current", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
         Environment.SetEnvironmentVariable("RALRIVEL_APPDATA", appData);
         var run = new AppRun(appData);
         run.Application = new MainApplication(IntPtr.Zero, JniHandleOwnership.DoNotTransfer);
