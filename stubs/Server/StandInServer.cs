@@ -188,7 +188,7 @@ public static class StandInServer
         api.MapPost("/fcm/SyncNotifications", async (HttpContext ctx) =>
         {
             var form = await Form(ctx.Request);
-            return Json(state.SyncNotifications(PhoneOf(ctx), form["fcmToken"].ToString()));
+            return Json(state.SyncNotifications(PhoneOf(ctx), form["fcmToken"].ToString(), form["fcmOldToken"].ToString()));
         });
     }
 
@@ -301,6 +301,8 @@ public static class StandInServer
             state.Pay(orderId) is Order o ? Json(new { o.OrderId, o.OrderState }) : Results.NotFound());
         standIn.MapGet("/fcm/{phone}", (string phone) =>
             state.FcmToken(phone) is string token ? Results.Text(token) : Results.NotFound());
+        standIn.MapGet("/fcm/{phone}/old", (string phone) =>
+            state.FcmOldToken(phone) is string token ? Results.Text(token) : Results.NotFound());
         standIn.MapPost("/phones/{phone}/notifications", async (HttpContext ctx, string phone) =>
         {
             var form = await Form(ctx.Request);

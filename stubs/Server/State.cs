@@ -21,6 +21,7 @@ internal sealed class ServerState
     readonly Dictionary<string, string> _refreshTokens = [];
     readonly Dictionary<string, Order> _orders = [];
     readonly Dictionary<string, string> _fcmTokens = [];
+    readonly Dictionary<string, string> _fcmOldTokens = [];
     readonly List<OpenRecord> _opens = [];
     readonly HashSet<string> _blocked = [];
     long _frame;
@@ -374,11 +375,12 @@ internal sealed class ServerState
 
     // ---------- notifications ----------
 
-    public List<Notification> SyncNotifications(string phone, string token)
+    public List<Notification> SyncNotifications(string phone, string token, string oldToken)
     {
         lock (_lock)
         {
             _fcmTokens[phone] = token;
+            _fcmOldTokens[phone] = oldToken;
             return _notifications.Where(n => n.Phone == phone).OrderBy(n => n.Id).ToList();
         }
     }
@@ -386,6 +388,12 @@ internal sealed class ServerState
     public string? FcmToken(string phone)
     {
         lock (_lock) return _fcmTokens.GetValueOrDefault(phone);
+    }
+
+    /// <summary>The old token the phone's last sync sent (empty when none).</summary>
+    public string? FcmOldToken(string phone)
+    {
+        lock (_lock) return _fcmOldTokens.GetValueOrDefault(phone);
     }
 
     /// <summary>A new notification for a phone (stand-in only), as the server would log it before pushing it.</summary>
