@@ -332,11 +332,10 @@ public class NotificationService : INotificationService
                     return;
                 }
 
-                oldItem.Title = newItem.Title;
-                oldItem.Body = newItem.Body;
-                oldItem.HighPriority = newItem.HighPriority;
-                oldItem.Created = newItem.Created;
-                _settingsService.Storage.SaveRec(oldItem);
+                // Новый объект вместо изменённого, как в SyncStorage: иначе строка журнала не обновится
+                byId[newItem.Id] = newItem;
+                sorted[sorted.IndexOf(oldItem)] = newItem;
+                _settingsService.Storage.SaveRec(newItem);
             }
             else
             {
