@@ -144,39 +144,44 @@ namespace Microsoft.Maui
         }
 
         /// <summary>
-        /// The app's services, plus the user's answers to alerts, prompts and action sheets.
+        /// The app's services, plus the user's answers to alerts, action sheets and prompts, which
+        /// MAUI asks for as keyed delegates.
         /// </summary>
-        private sealed class DialogServices(IServiceProvider services) : IServiceProvider
+        private sealed class DialogServices(IServiceProvider services) : IKeyedServiceProvider
         {
-            public object? GetService(Type serviceType)
-                => serviceType == typeof(Func<Page, AlertArguments, Task>) ? (Func<Page, AlertArguments, Task>)Alert
-                : serviceType == typeof(Func<Page, ActionSheetArguments, Task>) ? (Func<Page, ActionSheetArguments, Task>)ActionSheet
-                : serviceType == typeof(Func<Page, PromptArguments, Task>) ? (Func<Page, PromptArguments, Task>)Prompt
-                : services.GetService(serviceType);
+            public object? GetService(Type serviceType) => services.GetService(serviceType);
 
-            private static Task Alert(Page page, AlertArguments args)
+            public object? GetKeyedService(Type serviceType, object? serviceKey) => serviceKey switch
+            {
+                "Microsoft.Maui.Controls.DisplayAlert" => (Func<Page, AlertArguments, Task<bool>>)Alert,
+                "Microsoft.Maui.Controls.DisplayActionSheet" => (Func<Page, ActionSheetArguments, Task<string?>>)ActionSheet,
+                "Microsoft.Maui.Controls.DisplayPrompt" => (Func<Page, PromptArguments, Task<string?>>)Prompt,
+                _ => (services as IKeyedServiceProvider)?.GetKeyedService(serviceType, serviceKey)
+            };
+
+            public object GetRequiredKeyedService(Type serviceType, object? serviceKey)
+                => GetKeyedService(serviceType, serviceKey) ?? throw new InvalidOperationException($"No service {serviceType} for key {serviceKey}");
+
+            private static Task<bool> Alert(Page page, AlertArguments args)
             {
                 var answer = Phone.NextAnswer();
                 var accepted = args.Accept is not null && answer == args.Accept;
                 Record(args.Title, args.Message, accepted ? args.Accept : args.Cancel);
-                args.SetResult(accepted);
-                return Task.CompletedTask;
+                return Task.FromResult(accepted);
             }
 
-            private static Task ActionSheet(Page page, ActionSheetArguments args)
+            private static Task<string?> ActionSheet(Page page, ActionSheetArguments args)
             {
                 var answer = Phone.NextAnswer() ?? args.Cancel;
                 Record(args.Title, string.Join(" | ", args.Buttons), answer);
-                args.SetResult(answer);
-                return Task.CompletedTask;
+                return Task.FromResult(answer);
             }
 
-            private static Task Prompt(Page page, PromptArguments args)
+            private static Task<string?> Prompt(Page page, PromptArguments args)
             {
                 var answer = Phone.NextAnswer();
                 Record(args.Title, args.Message, answer ?? args.Cancel);
-                args.SetResult(answer);
-                return Task.CompletedTask;
+                return Task.FromResult(answer);
             }
 
             private static void Record(string? title, string? message, string? answer)
