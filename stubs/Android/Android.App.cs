@@ -171,23 +171,14 @@ namespace Android.App
         public static NotificationManager Instance { get; } = new();
 
         private readonly Dictionary<int, Notification> _active = new();
-        private readonly Dictionary<string, NotificationChannel> _channels = new();
 
         public IReadOnlyDictionary<int, Notification> ActiveNotifications
         {
             get { lock (_active) return new Dictionary<int, Notification>(_active); }
         }
 
-        public IReadOnlyCollection<NotificationChannel> Channels
-        {
-            get { lock (_channels) return _channels.Values.ToList(); }
-        }
-
         public void CreateNotificationChannel(NotificationChannel channel)
-        {
-            lock (_channels)
-                _channels[channel.Id] = channel;
-        }
+            => Console.WriteLine($"[android] notification channel '{channel.Id}' ({channel.Importance})");
 
         public void Notify(int id, Notification notification)
         {

@@ -22,8 +22,6 @@ namespace Android.OS
         public string? GetString(string key) => _values.TryGetValue(key, out var value) ? value : null;
 
         public void PutString(string key, string? value) => _values[key] = value;
-
-        public bool IsEmpty => _values.Count == 0;
     }
 }
 

@@ -266,24 +266,21 @@ namespace Microsoft.Maui.Graphics
 
 namespace Microsoft.Maui.ApplicationModel
 {
+    /// <summary>
+    /// Essentials' Android lifecycle hooks: it would track the current activity and look for web
+    /// authentication results, none of which this app uses, so there is nothing to do here.
+    /// </summary>
     public static class PlatformAndroidExtensions
     {
-        private static Activity? s_currentActivity;
-
         extension(Platform)
         {
-            /// <summary>Essentials tracks the resumed activity as the current one.</summary>
-            public static void OnResume(Activity? activity) => s_currentActivity = activity;
-
-            /// <summary>
-            /// Essentials looks at new intents only for web authentication results, which this app
-            /// does not use.
-            /// </summary>
-            public static void OnNewIntent(Intent? intent)
+            public static void OnResume(Activity? activity)
             {
             }
 
-            public static Activity? CurrentActivity => s_currentActivity;
+            public static void OnNewIntent(Intent? intent)
+            {
+            }
         }
     }
 }
