@@ -77,6 +77,15 @@ public sealed class AppRun : IDisposable
         }
     }
 
+    /// <summary>
+    /// Goes to a route as a person does (taps its tab) and waits until it is shown.
+    /// </summary>
+    public void GoTo(string route)
+    {
+        OnUi(() => Shell.Current.GoToAsync(route));
+        WaitForRoute(route);
+    }
+
     public void WaitForRoute(string route, int seconds = 15)
         => WaitFor(() => Shell.Current?.CurrentState?.Location?.ToString() == route, $"route {route} (now {Route})", seconds);
 

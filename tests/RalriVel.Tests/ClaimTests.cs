@@ -20,8 +20,7 @@ public class ClaimTests
     {
         run.WaitForRoute("//Login");
         run.SignIn(phone);
-        AppRun.OnUi(() => Shell.Current.GoToAsync("//Claims"));
-        run.WaitForRoute("//Claims");
+        run.GoTo("//Claims");
         var vm = run.PageModel<ClaimsViewModel>();
         if (claim > 0)
             AppRun.WaitFor(() => vm.Claims.Any(c => c.Id == claim), $"claim {claim} in the list");
@@ -231,8 +230,7 @@ public class ClaimTests
         Claim Create() => web.CreateClaimAsync(201, ClaimSubtype.Pin, "", null, default).GetAwaiter().GetResult().obj;
         var kept = Create();
         var changed = Create();
-        AppRun.OnUi(() => Shell.Current.GoToAsync("//Claims"));
-        run.WaitForRoute("//Claims");
+        run.GoTo("//Claims");
         var vm = run.PageModel<ClaimsViewModel>();
         AppRun.WaitFor(() => vm.Claims.Any(c => c.Id == changed.Id), "the claims");
         var keptClaim = Row(vm, kept.Id).Claim;
@@ -267,8 +265,7 @@ public class ClaimTests
         // requests): the first phone's claims are gone, shown and stored.
         web.SendCodeAsync("79005550000").GetAwaiter().GetResult();
         web.GetTokenAsync("79005550000", TestServer.Get("/standin/sms/79005550000")).GetAwaiter().GetResult();
-        AppRun.OnUi(() => Shell.Current.GoToAsync("//Main"));
-        run.WaitForRoute("//Main");
+        run.GoTo("//Main");
         AppRun.OnUi(() => Shell.Current.GoToAsync("//Claims"));
         AppRun.WaitFor(() => vm.Claims.All(c => c.AddressId != 201), "the first phone's claims to go");
         Assert.DoesNotContain(Stored(run), c => c.AddressId == 201);

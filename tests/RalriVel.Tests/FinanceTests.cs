@@ -17,8 +17,7 @@ public class FinanceTests
         // The tab is chosen once the barriers tab shows the addresses; FindAddress lists those it finds then.
         var tree = run.PageModel<MainViewModel>();
         AppRun.WaitFor(() => tree.Tree.Count(h => h.NumSelector == 0) == 3, "the addresses");
-        AppRun.OnUi(() => Shell.Current.GoToAsync("//Finance"));
-        run.WaitForRoute("//Finance");
+        run.GoTo("//Finance");
         return run.PageModel<FinanceViewModel>();
     }
 

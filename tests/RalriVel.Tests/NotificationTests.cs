@@ -15,8 +15,7 @@ public class NotificationTests
 {
     private static FCMLogViewModel OpenLog(AppRun run, bool filled = true)
     {
-        AppRun.OnUi(() => Shell.Current.GoToAsync("//Info"));
-        run.WaitForRoute("//Info");
+        run.GoTo("//Info");
         run.Page!.Find<Button>(b => b.CommandParameter as string == "FCMLog").Click();
         run.WaitForRoute("//Info/FCMLog");
         var vm = run.PageModel<FCMLogViewModel>();
@@ -189,8 +188,7 @@ public class NotificationTests
         using var run = AppRun.Start(first.AppData);
         run.WaitForRoute("//Main");
         Assert.Contains(801, Stored(run));
-        AppRun.OnUi(() => Shell.Current.GoToAsync("//Profile"));
-        run.WaitForRoute("//Profile");
+        run.GoTo("//Profile");
         run.Page!.Find<Button>(b => b.CommandParameter as string == "Registration").Click();
         run.WaitForRoute("//Profile/Registration");
 

@@ -18,19 +18,13 @@ public class ProfileSettingsTests
     private static void Tap(Page page, string menuTitle)
         => AppRun.OnUi(() => page.Find<MenuRowView>(m => m.Title == menuTitle).FindByName<Button>("button").SendClicked());
 
-    private static void Tab(AppRun run, string route)
-    {
-        AppRun.OnUi(() => Shell.Current.GoToAsync(route));
-        run.WaitForRoute(route);
-    }
-
     [Fact]
     public void ProfileShowsThePhoneAndOpensRegistrationAndSettings()
     {
         using var run = AppRun.Start();
         run.WaitForRoute("//Login");
         run.SignIn("9001234567");
-        Tab(run, "//Profile");
+        run.GoTo("//Profile");
         Assert.Equal("79001234567", run.PageModel<ProfileViewModel>().Phone);
 
         Tap(run.Page!, "Регистрация");
@@ -51,7 +45,7 @@ public class ProfileSettingsTests
         run.WaitForRoute("//Login");
         run.SignIn("9001234567");
         var storage = run.Get<ISettingsService>().Storage;
-        Tab(run, "//Claims");
+        run.GoTo("//Claims");
         AppRun.WaitFor(() => storage.GetRecordList<Claim, int>(c => c.Id).Count >= 5, "the claims stored");
         Assert.Contains("ул. Лесная", storage.GetProperty(2).StringValue);
 
@@ -63,7 +57,7 @@ public class ProfileSettingsTests
         Assert.Equal(string.Empty, storage.GetProperty(2).StringValue);
         AppRun.OnUi(() => run.PageModel<ClaimsViewModel>().SyncCommand.Execute(null));
         AppRun.WaitFor(() => storage.GetRecordList<Claim, int>(c => c.Id).Count == 0, "the old phone's claims dropped");
-        Tab(run, "//Main");
+        run.GoTo("//Main");
         var tree = run.PageModel<MainViewModel>();
         AppRun.WaitFor(() => tree.Tree.Count(h => h.NumSelector == 0) == 1 && tree.Tree[0].Id == 201, "the new phone's address");
     }
@@ -77,7 +71,7 @@ public class ProfileSettingsTests
             appData = run.AppData;
             run.WaitForRoute("//Login");
             run.SignIn("9007654321");
-            Tab(run, "//Profile");
+            run.GoTo("//Profile");
             Tap(run.Page!, "Настройки");
             run.WaitForRoute("//Profile/Settings");
             var pickers = AppRun.OnUi(() => run.Page!.GetVisualTreeDescendants().OfType<Picker>().ToList());
@@ -91,7 +85,7 @@ public class ProfileSettingsTests
             AppRun.OnUi(() => run.Page!.Find<Switch>().IsToggled = false);
 
             // The chosen resolution reaches the camera.
-            Tab(run, "//Main");
+            run.GoTo("//Main");
             var tree = run.PageModel<MainViewModel>();
             var row = AppRun.OnUi(() => tree.Tree.First(h => h.NumSelector == 2));
             AppRun.OnUi(() => tree.ScrolledTo(null, 0, 2));
@@ -112,7 +106,7 @@ public class ProfileSettingsTests
         using var run = AppRun.Start();
         run.WaitForRoute("//Login");
         run.SignIn("9007654321");
-        Tab(run, "//Info");
+        run.GoTo("//Info");
         Tap(run.Page!, "Справка");
         run.WaitForRoute("//Info/Help");
         var help = run.PageModel<HelpViewModel>();
@@ -138,7 +132,7 @@ public class ProfileSettingsTests
         using var run = AppRun.Start();
         run.WaitForRoute("//Login");
         run.SignIn("9007654321");
-        Tab(run, "//Info");
+        run.GoTo("//Info");
         Tap(run.Page!, "О программе");
         run.WaitForRoute("//Info/About");
         var about = run.PageModel<AboutViewModel>();
@@ -168,7 +162,7 @@ public class ProfileSettingsTests
             run.WaitForRoute("//Login");
             run.SignIn("9007654321");
             run.PageModel<MainViewModel>();
-            Tab(run, "//Finance");
+            run.GoTo("//Finance");
         }
 
         var saved = AppRun.OnUi(() => new SettingsService(new DBStorage()).State);
@@ -177,7 +171,7 @@ public class ProfileSettingsTests
 
         using var next = AppRun.Start(appData);
         next.WaitForRoute("//Finance");
-        Tab(next, "//Main");
+        next.GoTo("//Main");
         var tree = next.PageModel<MainViewModel>();
         Assert.True(AppRun.OnUi(() => tree.Tree[0].IsExpanded));
     }

@@ -23,8 +23,7 @@ public class StartTests
             appData = first.AppData;
             first.WaitForRoute("//Login");
             first.SignIn("9005550000");
-            AppRun.OnUi(() => Shell.Current.GoToAsync("//Claims"));
-            first.WaitForRoute("//Claims");
+            first.GoTo("//Claims");
         }
 
         // The second run is ended by the system without going to sleep.
