@@ -245,14 +245,14 @@ namespace RalriVel.Services
                 {
                     if (alternative != null)
                     {
-                        // Falls back only on 500, 501, 502, 503, 504 and 505, or on a cancelled
-                        // task, which is how an HttpClient timeout surfaces. If the fallback also
+                        // Falls back only on 500, 501, 502, 503, 504 and 505, or on an HttpClient
+                        // timeout (its inner exception is a TimeoutException). If the fallback also
                         // fails, the original error text is returned.
                         if ((e is HttpRequestExceptionEx ex2 && (
                             ex2.HttpCode == HttpStatusCode.GatewayTimeout || ex2.HttpCode == HttpStatusCode.NotImplemented ||
                             ex2.HttpCode == HttpStatusCode.ServiceUnavailable || ex2.HttpCode == HttpStatusCode.InternalServerError ||
                             ex2.HttpCode == HttpStatusCode.HttpVersionNotSupported || ex2.HttpCode == HttpStatusCode.BadGateway)) ||
-                            e.Message == "A task was canceled.")
+                            e.InnerException is TimeoutException)
                         {
                             (WebResult wr, _) = await ProcessAction(alternative);
                             if (wr == WebResult.OK)
@@ -315,7 +315,7 @@ namespace RalriVel.Services
                             ex2.HttpCode == HttpStatusCode.GatewayTimeout || ex2.HttpCode == HttpStatusCode.NotImplemented ||
                             ex2.HttpCode == HttpStatusCode.ServiceUnavailable || ex2.HttpCode == HttpStatusCode.InternalServerError ||
                             ex2.HttpCode == HttpStatusCode.HttpVersionNotSupported || ex2.HttpCode == HttpStatusCode.BadGateway)) ||
-                            e.Message == "A task was canceled.")
+                            e.InnerException is TimeoutException)
                         {
                             (WebResult wr, _, T r) = await ProcessAction(alternative);
                             if (wr == WebResult.OK)
@@ -460,7 +460,7 @@ namespace RalriVel.Services
                             ex2.HttpCode == HttpStatusCode.GatewayTimeout || ex2.HttpCode == HttpStatusCode.NotImplemented ||
                             ex2.HttpCode == HttpStatusCode.ServiceUnavailable || ex2.HttpCode == HttpStatusCode.InternalServerError ||
                             ex2.HttpCode == HttpStatusCode.HttpVersionNotSupported || ex2.HttpCode == HttpStatusCode.BadGateway)) ||
-                            e.Message == "A task was canceled.")
+                            e.InnerException is TimeoutException)
                         {
                             (wr, _) = await ProcessAction(alternative);
                             if (wr == WebResult.OK)

@@ -62,6 +62,8 @@ internal sealed class SeedBarrier
     public string Name { get; set; } = "";
     /// <summary>Offline barriers answer 503 on open; crossopen still works.</summary>
     public bool Offline { get; set; }
+    /// <summary>Slow barriers hold open until the client gives up (or two minutes, then 504); crossopen answers at once.</summary>
+    public bool Slow { get; set; }
     public List<SeedCamera> Cameras { get; set; } = [];
     /// <summary>Removed by a test (stand-in only): left out of the addresses and not openable.</summary>
     [JsonIgnore] public bool Removed { get; set; }

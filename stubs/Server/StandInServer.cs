@@ -123,7 +123,13 @@ public static class StandInServer
                 }),
             }));
         });
-        api.MapPost("/barrier/open/{id:int}", (HttpContext ctx, int id) => Results.StatusCode(state.Open(PhoneOf(ctx), id, cross: false)));
+        api.MapPost("/barrier/open/{id:int}", async (HttpContext ctx, int id) =>
+        {
+            int status = state.Open(PhoneOf(ctx), id, cross: false);
+            if (status == 504)
+                await Task.WhenAny(Task.Delay(TimeSpan.FromMinutes(2), ctx.RequestAborted));
+            return Results.StatusCode(status);
+        });
         api.MapPost("/barrier/crossopen/{id:int}", (HttpContext ctx, int id) => Results.StatusCode(state.Open(PhoneOf(ctx), id, cross: true)));
 
         api.MapGet("/claim/Claims", (HttpContext ctx) => Json(state.ClaimsOf(PhoneOf(ctx))));

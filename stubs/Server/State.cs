@@ -187,11 +187,11 @@ internal sealed class ServerState
         }
     }
 
-    /// <summary>Opens a barrier of the phone's addresses: 200, 404 (not the phone's or removed) or 503 (offline, open only).</summary>
+    /// <summary>Opens a barrier of the phone's addresses: 200, 404 (not the phone's or removed), 503 (offline) or 504 (slow), the last two for open only.</summary>
     public int Open(string phone, int barrierId, bool cross)
     {
         var barrier = AddressesOf(phone).SelectMany(a => a.Barriers).FirstOrDefault(b => b.Id == barrierId && !b.Removed);
-        int status = barrier is null ? 404 : barrier.Offline && !cross ? 503 : 200;
+        int status = barrier is null ? 404 : barrier.Offline && !cross ? 503 : barrier.Slow && !cross ? 504 : 200;
         lock (_lock) _opens.Add(new OpenRecord(barrierId, cross ? "crossopen" : "open", phone, status, DateTime.UtcNow.ToString("O")));
         return status;
     }
