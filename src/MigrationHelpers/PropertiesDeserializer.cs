@@ -1,13 +1,13 @@
 using System.Diagnostics;
 using System.IO;
+using System.IO.IsolatedStorage;
 using System.Runtime.Serialization;
 using System.Xml;
-using Microsoft.Maui.Storage;
 
 namespace RalriVel.MigrationHelpers;
 
 /// <summary>
-/// Reads the properties store that the old Xamarin.Forms app saved in the app data folder.
+/// Reads the properties store that the old Xamarin.Forms app saved in the app's isolated storage.
 /// </summary>
 public class PropertiesDeserializer
 {
@@ -20,11 +20,11 @@ public class PropertiesDeserializer
     {
         return Task.Run(() =>
         {
-            var path = Path.Combine(FileSystem.AppDataDirectory, PropertyStoreFile);
-            if (!File.Exists(path))
+            using var store = IsolatedStorageFile.GetUserStoreForApplication();
+            if (!store.FileExists(PropertyStoreFile))
                 return null;
 
-            using var stream = File.OpenRead(path);
+            using var stream = store.OpenFile(PropertyStoreFile, FileMode.Open, FileAccess.Read);
             if (stream.Length == 0)
                 return null;
 

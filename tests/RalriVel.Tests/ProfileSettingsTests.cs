@@ -1,3 +1,4 @@
+using System.IO.IsolatedStorage;
 using System.Runtime.Serialization;
 using System.Text;
 using System.Xml;
@@ -190,15 +191,30 @@ public class ProfileSettingsTests
             ["video_rate"] = 5,
             ["auto_refresh"] = false,
         };
+        static void Write(Stream stream, Dictionary<string, object> properties)
+        {
+            using var writer = XmlDictionaryWriter.CreateBinaryWriter(stream);
+            new DataContractSerializer(typeof(Dictionary<string, object>)).WriteObject(writer, properties);
+        }
+        // The old app kept its store in isolated storage; one in the app data folder is not read.
         using (var stream = File.Create(Path.Combine(appData, "PropertyStore.forms")))
-        using (var writer = XmlDictionaryWriter.CreateBinaryWriter(stream))
-            new DataContractSerializer(typeof(Dictionary<string, object>)).WriteObject(writer, old);
+            Write(stream, new() { ["phone_number"] = "79001234567" });
+        using var store = IsolatedStorageFile.GetUserStoreForApplication();
+        try
+        {
+            using (var stream = store.CreateFile("PropertyStore.forms"))
+                Write(stream, old);
 
-        using var run = AppRun.Start(appData);
+            using var run = AppRun.Start(appData);
 
-        var settings = run.Get<ISettingsService>();
-        Assert.Equal(("79005550000", "old-refresh", 638000000000000000L), (settings.PhoneNumber, settings.RefreshToken, settings.TokenExpires.Ticks));
-        Assert.Equal(("//Claims", 0, 5, false), (settings.State.CurrentForm, settings.State.Resolution, settings.State.VideoRate, settings.State.AutoRefresh));
-        Assert.Contains("79005550000", File.ReadAllText(Path.Combine(appData, "preferences.json")));
+            var settings = run.Get<ISettingsService>();
+            Assert.Equal(("79005550000", "old-refresh", 638000000000000000L), (settings.PhoneNumber, settings.RefreshToken, settings.TokenExpires.Ticks));
+            Assert.Equal(("//Claims", 0, 5, false), (settings.State.CurrentForm, settings.State.Resolution, settings.State.VideoRate, settings.State.AutoRefresh));
+            Assert.Contains("79005550000", File.ReadAllText(Path.Combine(appData, "preferences.json")));
+        }
+        finally
+        {
+            store.DeleteFile("PropertyStore.forms");
+        }
     }
 }
