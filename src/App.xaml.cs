@@ -30,9 +30,9 @@ public partial class App : Application {
 #if ANDROID
         // Fix the highlight colour in the Entry control on Android
         EntryHandler.Mapper.AppendToMapping("Entry", (handler, view) => {
-            // UserAppTheme is read when the handler maps, so SetTheme must have run first for
-            // dark-mode cursors to be tinted.
-            bool isDarkMode = Application.Current.UserAppTheme == AppTheme.Dark;
+            // The theme in force is read when the handler maps, so SetTheme must have run first
+            // for dark-mode cursors to be tinted.
+            bool isDarkMode = Application.Current.RequestedTheme == AppTheme.Dark;
 
             // The mapping runs for every Entry, so the transparent tint applies app-wide; the
             // cursor tint below uses API 29 calls, hence the version check.
@@ -103,8 +103,8 @@ public partial class App : Application {
     }
 
     /// <summary>
-    /// A stored "Dark" or "Light" wins; any other value, including null, follows the system theme,
-    /// always resolving to an explicit Dark or Light.
+    /// A stored "Dark" or "Light" wins; any other value, including null, leaves the theme
+    /// unspecified, so the app follows the system theme, also when it changes later.
     /// </summary>
     private void SetTheme() {
         var theme = _settingsService.State.CurrentTheme;
@@ -115,12 +115,8 @@ public partial class App : Application {
             Application.Current.UserAppTheme = AppTheme.Light;
         }
         else {
-            // default - do we have a system theme?
-            if (Application.Current.PlatformAppTheme == AppTheme.Dark) {
-                Application.Current.UserAppTheme = AppTheme.Dark;
-            } else {
-                Application.Current.UserAppTheme = AppTheme.Light;
-            }
+            // default - the system theme
+            Application.Current.UserAppTheme = AppTheme.Unspecified;
         }
     }
 

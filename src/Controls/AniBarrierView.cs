@@ -78,8 +78,8 @@ public class AniBarrierView : GraphicsView
 
         public void Draw(ICanvas canvas, RectF dirtyRect)
         {
-            // Reads only the user-chosen theme; Unspecified is drawn as light.
-            bool isDarkTheme = Application.Current!.UserAppTheme == AppTheme.Dark;
+            // The theme in force: the user's choice, or the system's when none is chosen.
+            bool isDarkTheme = Application.Current!.RequestedTheme == AppTheme.Dark;
             ColorSet colorSet = isDarkTheme ? Dark : Light;
             int drawState = DrawState;
 
@@ -294,9 +294,12 @@ public class AniBarrierView : GraphicsView
         }
 
         // Returns the bound State to idle only if this run was not replaced and State is still
-        // open; with TwoWay binding this also updates the source.
-        if (_innerState > 0 && stamp == _taskStamp && State > 0)
-            State = 0;
+        // open; with TwoWay binding this also updates the source, so it is done on the UI thread.
+        Dispatcher.Dispatch(() =>
+        {
+            if (_innerState > 0 && stamp == _taskStamp && State > 0)
+                State = 0;
+        });
     }
 
     private void DoReset()

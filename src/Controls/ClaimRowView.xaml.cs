@@ -162,8 +162,8 @@ public partial class ClaimRowView : ContentView
                 Trace.WriteLine($"{DateTime.Now:HH:mm:ss.fff} start empty draw");
                 return;
             }
-            // Checks only the theme the user picked, so an unset theme draws the light colours.
-            var isDark = Application.Current!.UserAppTheme == AppTheme.Dark;
+            // The theme in force: the user's choice, or the system's when none is chosen.
+            var isDark = Application.Current!.RequestedTheme == AppTheme.Dark;
 
             var width = dirtyRect.Width;
             var font = new Microsoft.Maui.Graphics.Font(_fontName, 400, FontStyleType.Normal);

@@ -248,7 +248,7 @@ public partial class SnapshotView : ContentView
                 canvas.FontColor = new Color(255, 255, 255, 180);
                 canvas.FontSize = 22;
                 var ch = "\ue039";
-                canvas.DrawString(ch, 0, 0, image.Width, image.Height, HorizontalAlignment.Center, VerticalAlignment.Center);
+                canvas.DrawString(ch, 0, 0, dirtyRect.Width, dirtyRect.Height, HorizontalAlignment.Center, VerticalAlignment.Center);
             }
             catch { }
         }

@@ -5,8 +5,8 @@ using System.Text.Json.Serialization;
 namespace RalriVel.Infrastructure;
 
 /// <summary>
-/// Reads the "/Date(ms)/" form used by older JSON services. Any other string goes to the default
-/// DateTime converter.
+/// Reads the "/Date(ms)/" form used by older JSON services, and writes it. Any other string goes
+/// to the default DateTime converter.
 /// </summary>
 internal class MSDateTimeJsonConverter : JsonConverter<DateTime>
 {
@@ -33,6 +33,6 @@ internal class MSDateTimeJsonConverter : JsonConverter<DateTime>
         DateTime dateTimeValue,
         JsonSerializerOptions options)
     {
-        writer.WriteStringValue($@"\/Date({dateTimeValue.Ticks})\/");
+        writer.WriteStringValue($"/Date({(long)(dateTimeValue - zero).TotalMilliseconds})/");
     }
 }

@@ -193,7 +193,9 @@ public class AddressService : IAddressService
 
                 List<Address> addrList = JsonSerializer.Deserialize<List<Address>>(webResult.Item3);
                 // The JSON is stored only after it deserialises, so unreadable data is never
-                // persisted.
+                // persisted, and only by the latest query, so a replaced one keeps nothing.
+                if (_addrCTS != cts)
+                    return;
                 _addrJson = webResult.Item3;
                 _settingsService.Storage.SaveAppProperty(2, webResult.Item3);
                 Dictionary<int, Address> addrDict = addrList.ToDictionary(a => a.Id);
@@ -272,9 +274,15 @@ public class AddressService : IAddressService
     /// </summary>
     public void ClearState()
     {
-        AddressQueryState s = _addrQueryState;
-        // Sets the state to OK while keeping dates and lists, clearing any error message.
-        s = new AddressQueryState(WebResult.OK, s.Queried, s.Responsed, null, s.ByNameList, s.ByIdDict);
-        _addrQueryState = s;
+        lock (_locker)
+        {
+            AddressQueryState s = _addrQueryState;
+            // Sets the state to OK while keeping dates and lists, clearing any error message; a
+            // query in flight is left to publish its own state.
+            if (s.State == WebResult.Process)
+                return;
+            s = new AddressQueryState(WebResult.OK, s.Queried, s.Responsed, null, s.ByNameList, s.ByIdDict);
+            _addrQueryState = s;
+        }
     }
 }

@@ -18,7 +18,7 @@ public class ClaimService : IClaimService
     private readonly ISettingsService _settingsService;
     private readonly IWebService _webService;
     private bool _workerStarted;
-    private readonly Queue<Action> _works = [];
+    private readonly Queue<Func<Task>> _works = [];
     private readonly object _worksLocker = new();
     private readonly object _locker = new();
     private readonly ClaimServiceState _state;
@@ -68,12 +68,13 @@ public class ClaimService : IClaimService
                 return _queryState;
             }
             // Claims of the previous phone number are deleted from storage and the lists start
-            // empty. Responsed moves by 100 ticks (10 µs), so the new state differs from the old
-            // one even in time.
+            // empty; the cached response goes too, so the next one is parsed. Responsed moves by 100
+            // ticks (10 µs), so the new state differs from the old one even in time.
             if (phoneHasChanged)
             {
                 _phone = _settingsService.PhoneNumber;
                 _settingsService.Storage.RemoveAllRows<Claim>();
+                _claimJson = null;
                 queryState = new ClaimQueryState(
                     WebResult.Process, now, queryState.Responsed.AddTicks(100), null, new List<Claim>(), new Dictionary<int, Claim>());
             }
@@ -279,14 +280,20 @@ public class ClaimService : IClaimService
     }
 
     /// <summary>
-    /// Clears the message by setting the state to OK, keeping the times and lists.
+    /// Clears the message by setting the state to OK, keeping the times and lists; a query in
+    /// flight is left to publish its own state.
     /// </summary>
     public void ClearState()
     {
-        var queryState = _queryState;
-        queryState = new ClaimQueryState(
-            WebResult.OK, queryState.Queried, queryState.Responsed, null, queryState.SortedList, queryState.ByIdDict);
-        _queryState = queryState;
+        lock (_locker)
+        {
+            var queryState = _queryState;
+            if (queryState.State == WebResult.Process)
+                return;
+            queryState = new ClaimQueryState(
+                WebResult.OK, queryState.Queried, queryState.Responsed, null, queryState.SortedList, queryState.ByIdDict);
+            _queryState = queryState;
+        }
     }
 
     /// <summary>
@@ -326,11 +333,12 @@ public class ClaimService : IClaimService
     }
 
     /// <summary>
-    /// Only one loop runs at a time. _workerStarted is set and cleared under _worksLocker, so an
-    /// action enqueued while the loop is ending is either dequeued by it or starts a new loop.
-    /// Exceptions from an action are dropped so the loop keeps going.
+    /// Only one loop runs at a time, and it awaits each action before the next one starts.
+    /// _workerStarted is set and cleared under _worksLocker, so an action enqueued while the loop
+    /// is ending is either dequeued by it or starts a new loop. Exceptions from an action are
+    /// dropped so the loop keeps going.
     /// </summary>
-    protected void RunWork(Action action)
+    protected void RunWork(Func<Task> action)
     {
         lock (_worksLocker)
         {
@@ -341,9 +349,9 @@ public class ClaimService : IClaimService
             }
             _workerStarted = true;
         }
-        Task.Run(() =>
+        Task.Run(async () =>
         {
-            Action? action;
+            Func<Task>? action;
             while (true)
             {
                 lock (_worksLocker)
@@ -356,7 +364,7 @@ public class ClaimService : IClaimService
                 }
                 try
                 {
-                    action();
+                    await action();
                 }
                 catch { }
             }

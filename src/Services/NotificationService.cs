@@ -134,13 +134,14 @@ public class NotificationService : INotificationService
 
                 // Чистим кэш, т.к. это базовый рукавняк
                 _settingsService.Storage.RemoveAllRows<FCMLog>();
+                _currJson = null;
 
                 var state = new NotificationQueryState(
                     WebResult.OK,
                     now,
                     now,
                     null,
-                    Array.Empty<FCMLog>(),
+                    new List<FCMLog>(),
                     new Dictionary<int, FCMLog>());
 
                 _queryState = state;
@@ -160,13 +161,14 @@ public class NotificationService : INotificationService
 
                 // Чистим кэш, т.к. это базовый рукавняк
                 _settingsService.Storage.RemoveAllRows<FCMLog>();
+                _currJson = null;
 
                 _queryState = new NotificationQueryState(
                     WebResult.Process,
                     now,
                     _queryState.Responsed.AddTicks(100),
                     null,
-                    Array.Empty<FCMLog>(),
+                    new List<FCMLog>(),
                     new Dictionary<int, FCMLog>());
             }
             else
@@ -258,17 +260,26 @@ public class NotificationService : INotificationService
 
     public void ClearState()
     {
-        var state = _queryState;
+        lock (_locker)
+        {
+            var state = _queryState;
 
-        state = new NotificationQueryState(
-            WebResult.OK,
-            state.Queried,
-            state.Responsed,
-            null,
-            state.SortedList,
-            state.ByIdDict);
+            // Запрос в процессе сам опубликует своё состояние
+            if (state.State == WebResult.Process)
+            {
+                return;
+            }
 
-        _queryState = state;
+            state = new NotificationQueryState(
+                WebResult.OK,
+                state.Queried,
+                state.Responsed,
+                null,
+                state.SortedList,
+                state.ByIdDict);
+
+            _queryState = state;
+        }
     }
 
     private void FCMSync(string token)
@@ -411,7 +422,7 @@ public class NotificationService : INotificationService
     /// <summary>
     /// Коллекция операций
     /// </summary>
-    private readonly Queue<Action> _works = new ();
+    private readonly Queue<Func<Task>> _works = new ();
 
     /// <summary>
     /// Синхронизация фонового выполнения
@@ -424,7 +435,10 @@ public class NotificationService : INotificationService
     private readonly object _locker = new object();
 
 
-    protected void RunWork(Action action)
+    /// <summary>
+    /// Выполняет операции по одной: следующая начинается после завершения предыдущей
+    /// </summary>
+    protected void RunWork(Func<Task> action)
     {
         lock (_worksLocker)
         {
@@ -437,9 +451,9 @@ public class NotificationService : INotificationService
             _workerStarted = true;
         }
 
-        Task.Run(() =>
+        Task.Run(async () =>
         {
-            Action work = null;
+            Func<Task> work = null;
             while (true)
             {
                 lock (_worksLocker)
@@ -453,7 +467,7 @@ public class NotificationService : INotificationService
 
                 try
                 {
-                    work.Invoke();
+                    await work.Invoke();
                 }
                 catch
                 {

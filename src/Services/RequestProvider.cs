@@ -92,7 +92,7 @@ namespace RalriVel.Services
 
             using var cts = new CancellationTokenSource(15000);
 
-            using (var response = await _httpClient.Value.SendAsync(requestMessage).ConfigureAwait(false))
+            using (var response = await _httpClient.Value.SendAsync(requestMessage, cts.Token).ConfigureAwait(false))
             {
                 await HandleResponse(response).ConfigureAwait(false);
 

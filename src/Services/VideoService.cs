@@ -68,7 +68,7 @@ namespace RalriVel.Services
             }
             finally
             {
-                snapshot.IsLoading = false;
+                snapshot?.IsLoading = false;
             }
         }
 
@@ -91,6 +91,7 @@ namespace RalriVel.Services
                 if (delay < 950)
                 {
                     await Task.Delay(1000 - delay, token);
+                    dtPrev = DateTime.Now;
                 }
             }
         }
@@ -115,14 +116,14 @@ namespace RalriVel.Services
                 using var responseMessage = await _httpClient.SendAsync(requestMessage, HttpCompletionOption.ResponseHeadersRead, token);
                 using var stream = await responseMessage.Content.ReadAsStreamAsync(token);
                 string contentType = responseMessage.Content.Headers.TryGetValues("Content-Type", out var values) ? values.FirstOrDefault() : null;
-                if (!string.IsNullOrEmpty(contentType) && !contentType.Contains('='))
+                if (string.IsNullOrEmpty(contentType) || !contentType.Contains('='))
                 {
                     throw new Exception("Invalid content-type header.  The camera is likely not returning a proper MJPEG stream.");
                 }
                 
                 string boundary = contentType.Split('=')[1].Replace("\"", "");
                 byte[] boundaryBytes = Encoding.UTF8.GetBytes(boundary.StartsWith("--") ? boundary : "--" + boundary);
-                int boundaryLength = boundary.Length;
+                int boundaryLength = boundaryBytes.Length;
                 using var ctr = token.Register(() =>
                 {
                     stream.Close();

@@ -346,8 +346,9 @@ namespace RalriVel.Services
                 bool isProcess = lastRefreshTokenStart != null;
                 if (isProcess)
                 {
-                    // ждем в цикле обновления
-                    await Task.Delay(300, cancellationToken);
+                    // ждем в цикле обновления; отмена прерывает ожидание без исключения, и цикл
+                    // возвращает Cancel
+                    await Task.WhenAny(Task.Delay(300, cancellationToken));
                     continue;
                 }
 

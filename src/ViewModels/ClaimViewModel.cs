@@ -36,13 +36,18 @@ namespace RalriVel.ViewModels {
 
         /// <summary>
         /// The query is cleared after reading so a later return to this page does not apply the
-        /// same Claim again.
+        /// same Claim again. The values read from the claim are announced with it, as the page's
+        /// bindings were made before it arrived.
         /// </summary>
         public override void ApplyQueryAttributes(System.Collections.Generic.IDictionary<string, object> query) {
             if (query.TryGetValue("Claim", out var a)) {
                 if (a is ClaimItem item) {
                     _claim = item;
                     OnPropertyChanged(nameof(Claim));
+                    OnPropertyChanged(nameof(SendPinText));
+                    OnPropertyChanged(nameof(SendPinEnabled));
+                    OnPropertyChanged(nameof(CommandEnabled));
+                    OnPropertyChanged(nameof(IsActive));
                 }
             }
             query.Clear();

@@ -51,6 +51,7 @@ public partial class FindAddressViewModel : ViewModelBase
     public override void ApplyQueryAttributes(IDictionary<string, object> query)
     {
         List<int>? lstLastId = null;
+        bool forBalance = false;
        
         List<Address> newLst = new List<Address>();
 
@@ -67,8 +68,8 @@ public partial class FindAddressViewModel : ViewModelBase
             if (claimsfound != null)
             {
                 ForClaims = true;
-                // Claims mode keeps addresses that allow at least one claim kind; the same test is
-                // repeated below for recent ids.
+                // Claims mode keeps addresses that allow at least one claim kind; the same test,
+                // and the balance one below, is repeated for recent ids.
                 _fullList = _fullList.Where(a => a.ClaimEnableCarNumber || a.ClaimEnablePin || a.ClaimEnablePinAndComment).ToList();
                 _list = _fullList;
             }
@@ -77,6 +78,7 @@ public partial class FindAddressViewModel : ViewModelBase
         {
             if (balancefound != null)
             {
+                forBalance = true;
                 _fullList = _fullList.Where(a => a.EnableContracts).ToList();
                 _list = _fullList;
             }
@@ -89,7 +91,8 @@ public partial class FindAddressViewModel : ViewModelBase
             {
                 if (_fullDict.TryGetValue(id, out var addr))
                 {
-                    if (!ForClaims || addr.ClaimEnableCarNumber || addr.ClaimEnablePin || addr.ClaimEnablePinAndComment)
+                    if ((!ForClaims || addr.ClaimEnableCarNumber || addr.ClaimEnablePin || addr.ClaimEnablePinAndComment) &&
+                        (!forBalance || addr.EnableContracts))
                     {
                         newLst.Add(addr);
                     }

@@ -60,7 +60,7 @@ namespace RalriVel.ViewModels
 
         private const string REVIEW_HASH = "52D09680DD741FBC6C42F291FDB49F07BEBE19A167CD81887F3CF158E1B9B799";
 
-        public bool CanBack => !IsNeedRegistration && !NavigationService!.Route.StartsWith("//login");
+        public bool CanBack => !IsNeedRegistration && !NavigationService!.Route.StartsWith("//Login");
 
         /// <summary>
         /// Shared by every instance; SendPhoneAsync switches it between 6 digits for SMS and 4 for

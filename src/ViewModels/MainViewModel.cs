@@ -508,8 +508,9 @@ public partial class MainViewModel : ViewModelBase
                     newTree.Add(addr);
                     if (addr.IsExpanded)
                     {
+                        // The rebuilt address's own rows are shown, so collapsing removes them.
                         if (a.HasGroups)
-                            foreach (HierarhicalItem gr in srow.Children)
+                            foreach (HierarhicalItem gr in addr.Children)
                             {
                                 newTree.Add(gr);
                                 if (oldTree.Exists(h => h.NumSelector == 1 && h.Id == gr.Id && h.IsExpanded))
@@ -520,13 +521,14 @@ public partial class MainViewModel : ViewModelBase
                                 }
                             }
                         else
-                            foreach (HierarhicalItem hi in srow.Children)
+                            foreach (HierarhicalItem hi in addr.Children)
                                 newTree.Add(hi);
                     }
                 }
                 // The counter also advances for saved addresses that were skipped as invalid, so
-                // the limit counts saved rows rather than restored ones.
-                if (++count >= TREE_ADDRESS_LIMIT) break;
+                // the limit counts saved address rows rather than restored ones; group and barrier
+                // rows are not counted.
+                if (srow.NumSelector == 0 && ++count >= TREE_ADDRESS_LIMIT) break;
             }
         }
         else
@@ -659,7 +661,7 @@ public partial class MainViewModel : ViewModelBase
                 }
 
                 Tree.Insert(0, BuildAddress(addr));
-                WeakReferenceMessenger.Default.Send(new ScrollToAddress(_state.TopIndex));
+                WeakReferenceMessenger.Default.Send(new ScrollToAddress(0));
             }
             else
                 WeakReferenceMessenger.Default.Send(new ScrollToAddress(ndx));

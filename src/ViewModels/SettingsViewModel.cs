@@ -39,15 +39,15 @@ namespace RalriVel.ViewModels
                 SetProperty(SettingsService.State.CurrentTheme, current,
                     SettingsService, (s, v) => s.State.CurrentTheme = v);
 
-                // For the unspecified choice the app follows the system theme, treating anything
-                // but Dark as Light.
+                // For the unspecified choice the app follows the system theme, also when it
+                // changes later.
                 Application.Current.Dispatcher.Dispatch(() =>
                 {
                     Application.Current.UserAppTheme = value switch
                     {
                         0 => AppTheme.Dark,
                         1 => AppTheme.Light,
-                         _ => Application.Current.PlatformAppTheme == AppTheme.Dark ? AppTheme.Dark : AppTheme.Light,
+                         _ => AppTheme.Unspecified,
                     };
                 });
             }

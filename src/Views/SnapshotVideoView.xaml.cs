@@ -130,13 +130,16 @@ public partial class SnapshotVideoView : ContentPageBase
                     {
                         // Frame size is taken from the first image only, so later frames are
                         // assumed to keep the same dimensions.
-                        if (_drawable.SnapshotImage is null)
+                        var previous = _drawable.SnapshotImage;
+                        if (previous is null)
                         {
                             _frameWidth = image.Width;
                             _frameHeight = image.Height;
                             MeasureMargins();
                         }
                         _drawable.SnapshotImage = image;
+                        // The replaced frame is drawn no more, so its platform bitmap is freed.
+                        previous?.Dispose();
                         gv.Invalidate();
                     });
                 }

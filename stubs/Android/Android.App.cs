@@ -146,21 +146,44 @@ namespace Android.App
         Immutable = 0x4000000
     }
 
+    /// <summary>
+    /// As the system keeps them: one live pending intent per request code and target, whatever the
+    /// extras; asking again hands back the live one, with its first intent. A one-shot one ends
+    /// when sent.
+    /// </summary>
     public class PendingIntent
     {
-        private PendingIntent(Intent intent, PendingIntentFlags flags)
+        private static readonly Dictionary<(int, Type?), PendingIntent> s_live = new();
+        private readonly (int, Type?) _key;
+
+        private PendingIntent(Intent intent, PendingIntentFlags flags, (int, Type?) key)
         {
             Intent = intent;
             Flags = flags;
+            _key = key;
         }
 
         public Intent Intent { get; }
         public PendingIntentFlags Flags { get; }
 
         public static PendingIntent GetActivity(Context? context, int requestCode, Intent intent, PendingIntentFlags flags)
-            => new(intent, flags);
+        {
+            var key = (requestCode, intent.Component);
+            lock (s_live)
+            {
+                if (!s_live.TryGetValue(key, out var pending))
+                    s_live[key] = pending = new(intent, flags, key);
+                return pending;
+            }
+        }
 
-        public void Send() => Activity.Deliver(Intent);
+        public void Send()
+        {
+            if (Flags.HasFlag(PendingIntentFlags.OneShot))
+                lock (s_live)
+                    s_live.Remove(_key);
+            Activity.Deliver(Intent);
+        }
     }
 
     /// <summary>

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Android.StandIn;
 using RalriVel.Messages;
 using RalriVel.Models;
 using RalriVel.Services;
@@ -122,9 +123,14 @@ public class BarrierTests
         video.Snapshot!.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(Snapshot.Image)) frames++; };
         AppRun.WaitFor(() => frames >= 2, "frames from the camera");
 
+        bool? idleOnUi = null;
+        video.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(video.OpenState) && video.OpenState == 0) idleOnUi = UiThread.IsCurrent; };
         AppRun.OnUi(() => video.OpenCommand.Execute(null));
         AppRun.WaitFor(() => video.OpenState == 1, "the barrier to open");
         Assert.Single(Opens(2011));
+        // Once the arm is down again the state is idle, set on the UI thread.
+        AppRun.WaitFor(() => idleOnUi is not null, "the barrier's state back to idle", 10);
+        Assert.True(idleOnUi);
 
         run.Page!.Find<Button>(b => b.Text == "\ue5d0").Click();
         Assert.False(AppRun.OnUi(() => run.Page!.FindByName<Grid>("header").IsVisible));
@@ -220,11 +226,27 @@ public class BarrierTests
             before = Names(vm);
         }
 
-        using var next = AppRun.Start(appData);
-        next.WaitForRoute("//Main");
-        var tree = next.PageModel<MainViewModel>();
-        Assert.Equal(before, Names(tree));
-        Assert.True(Row(tree, 1, 1014).IsExpanded);
+        MainViewModel tree;
+        var next = AppRun.Start(appData);
+        using (next)
+        {
+            next.WaitForRoute("//Main");
+            tree = next.PageModel<MainViewModel>();
+            Assert.Equal(before, Names(tree));
+            Assert.True(Row(tree, 1, 1014).IsExpanded);
+        }
+
+        // A state kept as every row in display order (as older versions kept it) gives the same
+        // tree, every address in it, and collapsing an address drops its rows.
+        var settings = next.Get<ISettingsService>();
+        settings.State.MainViewState.OpenedTree = AppRun.OnUi(() => tree.Tree.ToList());
+        settings.Storage.SaveAppProperty((int)AppPropertyInd.State, JsonSerializer.Serialize(settings.State));
+        using var last = AppRun.Start(appData);
+        last.WaitForRoute("//Main");
+        var rebuilt = last.PageModel<MainViewModel>();
+        Assert.Equal(before, Names(rebuilt));
+        Toggle(rebuilt, Row(rebuilt, 0, 101));
+        Assert.DoesNotContain(AppRun.OnUi(() => rebuilt.Tree.ToList()), h => h.NumSelector == 1);
     }
 
     [Fact]

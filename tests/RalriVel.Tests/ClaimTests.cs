@@ -122,6 +122,20 @@ public class ClaimTests
         Assert.Contains("Обязательный комментарий: Слишком короткий комментарий! Не менее 6 симв.", Phone.Dialogs);
         AppRun.WaitFor(() => alerts.Contains("Заявка создана, но будет активирована через 1ч. 59мин."), "the delay message");
         Assert.Equal([102, 101], run.Get<ISettingsService>().State.ClaimsViewState.LastAddresses);
+
+        // A claim asked for while the list syncs is made once the sync is done, so the synced list
+        // keeps it.
+        var claims = run.Get<IClaimService>();
+        var done = new ConcurrentQueue<string>();
+        WeakReferenceMessenger.Default.Register<ConcurrentQueue<string>, ClaimSyncCompleted>(done, (r, m) => { Thread.Sleep(1000); r.Enqueue("sync"); });
+        WeakReferenceMessenger.Default.Register<ConcurrentQueue<string>, ClaimNewCompleted>(done, (r, m) => r.Enqueue("new"));
+        claims.CheckSync(forceQuery: true);
+        claims.CreateClaim(101, ClaimSubtype.Pin, "");
+        AppRun.WaitFor(() => done.Contains("sync") && done.Contains("new"), "the sync and the new claim");
+        Assert.Equal("sync", done.First());
+        var made = NewTop(vm, comment.Id);
+        Assert.Contains(made.Id, claims.CheckSync().SortedList.Select(c => c.Id));
+        WeakReferenceMessenger.Default.UnregisterAll(done);
     }
 
     [Fact]
@@ -147,6 +161,12 @@ public class ClaimTests
         run.WaitForRoute("//Claims");
         var car = NewTop(vm, top);
         Assert.Equal((103, ClaimSubtype.CarNumber, "X340EK177", ClaimState.Active), (car.AddressId, car.Subtype, car.Pin, car.State));
+
+        // An active car claim can be neither shared nor repeated.
+        var details = Open(run, vm, car.Id);
+        Assert.False(AppRun.OnUi(() => run.Page!.ButtonFor(details.RepeatCommand).IsEnabled));
+        AppRun.OnUi(() => details.BackCommand.Execute(null));
+        run.WaitForRoute("//Claims");
 
         // The plate is offered the next time.
         ChooseAddress(run, vm, 103);

@@ -133,9 +133,16 @@ public class NotificationTests
         run.SignIn("9001234567");
         Push(Egds(902, false, DateTime.UtcNow.Ticks));
         WaitPosted(902);
-        Manager.Instance.Tap(902);
+        Push(Egds(903, false, DateTime.UtcNow.Ticks));
+        WaitPosted(903);
+        // Each posted notification opens with its own message: the later one is tapped, the
+        // earlier one stays.
+        Manager.Instance.Tap(903);
         run.WaitForRoute("//Info/FCMLog");
-        Assert.False(Manager.Instance.ActiveNotifications.ContainsKey(902));
+        AppRun.WaitFor(() => !Manager.Instance.ActiveNotifications.ContainsKey(903), "the tapped notification cleared");
+        Assert.True(Manager.Instance.ActiveNotifications.ContainsKey(902));
+        Manager.Instance.Tap(902);
+        AppRun.WaitFor(() => !Manager.Instance.ActiveNotifications.ContainsKey(902), "the other notification cleared");
     }
 
     [Fact]
@@ -202,12 +209,31 @@ public class NotificationTests
             AppRun.WaitFor(() => vm.AlertMessage is not null, "the sync error");
             Assert.Equal("", Ids(vm));
             Assert.Empty(Stored(run));
+
+            // A message pushed meanwhile is logged all the same.
+            Push(Egds(905, false, DateTime.UtcNow.Ticks));
+            AppRun.WaitFor(() => Ids(vm) == "^905", "the pushed message in the log");
+            Assert.Equal([905], Stored(run));
         }
         finally
         {
             TestServer.Post("/standin/phones/79007654321/unblock");
         }
 
+        // Back to the first phone (the calls the Login page makes): its log is back, though the
+        // server answers as it did before.
+        var web = run.Get<IWebService>();
+        void SignInAgain(string phone)
+        {
+            web.SendCodeAsync(phone).GetAwaiter().GetResult();
+            Assert.Equal(WebResult.OK, web.GetTokenAsync(phone, TestServer.Get($"/standin/sms/{phone}")).GetAwaiter().GetResult().Item1);
+        }
+        SignInAgain("79001234567");
+        AppRun.OnUi(() => vm.SyncCommand.Execute(null));
+        AppRun.WaitFor(() => vm.Messages.Any(m => m.Id == 801), "the first phone's log");
+        Assert.Contains(801, Stored(run));
+
+        SignInAgain("79007654321");
         AppRun.OnUi(() => vm.SyncCommand.Execute(null));
         AppRun.WaitFor(() => vm.Messages.Count == 1, "the new phone's log");
         Assert.Equal("^804", Ids(vm));

@@ -80,7 +80,18 @@ public class ProfileSettingsTests
             AppRun.OnUi(() => pickers[1].SelectedIndex = 0);
             AppRun.WaitFor(() => Application.Current!.UserAppTheme == AppTheme.Dark, "the dark theme");
             AppRun.OnUi(() => pickers[1].SelectedIndex = 2);
-            AppRun.WaitFor(() => Application.Current!.UserAppTheme == AppTheme.Light, "the system's (light) theme");
+            AppRun.WaitFor(() => Application.Current!.RequestedTheme == AppTheme.Light, "the system's (light) theme");
+            // The system's theme is followed when it changes, either way.
+            try
+            {
+                Phone.SystemTheme = AppTheme.Dark;
+                AppRun.WaitFor(() => Application.Current!.RequestedTheme == AppTheme.Dark, "the system's dark theme");
+            }
+            finally
+            {
+                Phone.SystemTheme = AppTheme.Light;
+            }
+            AppRun.WaitFor(() => Application.Current!.RequestedTheme == AppTheme.Light, "the system's light theme again");
             AppRun.OnUi(() => pickers[1].SelectedIndex = 0);
             AppRun.OnUi(() => pickers[0].SelectedIndex = (int)VideoResolution.ExtraLarge);
             AppRun.OnUi(() => run.Page!.Find<Switch>().IsToggled = false);

@@ -76,6 +76,11 @@ public class RulesTests
 
         Assert.Equal(new DateTime(1970, 1, 2), JsonSerializer.Deserialize<DateTime>("\"/Date(86400000)/\"", options));
         Assert.Equal(new DateTime(2026, 12, 13, 10, 30, 0), JsonSerializer.Deserialize<DateTime>("\"2026-12-13T10:30:00\"", options));
+
+        // Written in the same form, so it reads back.
+        var written = JsonSerializer.Serialize(new DateTime(1970, 1, 2), options);
+        Assert.Equal("\"/Date(86400000)/\"", written);
+        Assert.Equal(new DateTime(1970, 1, 2), JsonSerializer.Deserialize<DateTime>(written, options));
     }
 
     [Fact]

@@ -84,6 +84,13 @@ public class SignInTests
         Assert.Equal(WebResult.OK, Addresses().Item1);
         Assert.NotEqual(refresh, settings.RefreshToken);
 
+        // A call that waits for another call's refresh and is cancelled meanwhile answers Cancel.
+        settings.SaveToken(new UserToken { AccessToken = settings.AccessToken, RefreshToken = settings.RefreshToken, Expires = DateTime.UtcNow.AddMinutes(-1) });
+        var refreshing = web.GetAddressesAsync(CancellationToken.None);
+        using (var cancel = new CancellationTokenSource(100))
+            Assert.Equal(WebResult.Cancel, web.GetAddressesAsync(cancel.Token).GetAwaiter().GetResult().Item1);
+        Assert.Equal(WebResult.OK, refreshing.GetAwaiter().GetResult().Item1);
+
         // A token the server refuses is refreshed once.
         settings.SaveToken(new UserToken { AccessToken = "refused", RefreshToken = settings.RefreshToken, Expires = DateTime.UtcNow.AddHours(1) });
         Assert.Equal(WebResult.OK, Addresses().Item1);

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Threading.Tasks;
 
 using Android.App;
@@ -100,11 +101,12 @@ namespace RalriVel.Platforms.Android
 
 
                 PendingIntent pendingIntent;
-                // The immutable flag is set only on API 23 and later.
+                // The immutable flag is set only on API 23 and later. The message id is the request
+                // code: intents that differ only in extras share one pending intent per code.
                 if (OperatingSystem.IsAndroidVersionAtLeast(23))
-                    pendingIntent = PendingIntent.GetActivity(this, 0, intent, PendingIntentFlags.Immutable | PendingIntentFlags.OneShot);
+                    pendingIntent = PendingIntent.GetActivity(this, id, intent, PendingIntentFlags.Immutable | PendingIntentFlags.OneShot);
                 else
-                    pendingIntent = PendingIntent.GetActivity(this, 0, intent, PendingIntentFlags.OneShot);
+                    pendingIntent = PendingIntent.GetActivity(this, id, intent, PendingIntentFlags.OneShot);
 
                 var notificationBuilder = new NotificationCompat.Builder(this, channel)
                     .SetContentIntent(pendingIntent)
@@ -113,8 +115,8 @@ namespace RalriVel.Platforms.Android
                     .SetSmallIcon(Resource.Mipmap.appicon);
 
                 // On API 26 and later the channel importance governs display; the priority is set
-                // here only on those versions.
-                if (OperatingSystem.IsAndroidVersionAtLeast(26) && highPriority)
+                // here only below it, where it takes effect.
+                if (!OperatingSystem.IsAndroidVersionAtLeast(26) && highPriority)
                     notificationBuilder.SetPriority(NotificationCompat.PriorityHigh);
 
                 notificationBuilder.SetVisibility(NotificationCompat.VisibilityPublic);
@@ -124,7 +126,7 @@ namespace RalriVel.Platforms.Android
             }
             catch (Exception e)
             {
-                string err = e.Message;
+                Trace.WriteLine($"{DateTime.Now:HH:mm:ss.fff} Notification not shown: {e.Message}");
             }
         }
     }

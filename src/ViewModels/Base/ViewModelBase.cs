@@ -142,8 +142,7 @@ public abstract partial class ViewModelBase : ObservableObject, IViewModelBase, 
     public string TopMessage
     {
         get => _topMessage;
-        // Same as AlertMessage with a 3 second lifetime, but the clear is set from the background
-        // task, not on the main thread.
+        // Same as AlertMessage with a 3 second lifetime; the clear is set on the main thread.
         set
         {
             _topMessage = value;
@@ -155,7 +154,10 @@ public abstract partial class ViewModelBase : ObservableObject, IViewModelBase, 
                     await Task.Delay(3000);
                     if (_topMessage == value)
                     {
-                        TopMessage = null;
+                        MainThread.BeginInvokeOnMainThread(() =>
+                        {
+                            TopMessage = null;
+                        });
                     }
                 });
             }

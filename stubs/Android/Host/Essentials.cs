@@ -158,7 +158,7 @@ internal static class Essentials
         public Version Version => new(1, 0);
         public string BuildString => "1";
         public void ShowSettingsUI() => Phone.Print("app settings shown");
-        public AppTheme RequestedTheme => AppTheme.Light;
+        public AppTheme RequestedTheme => Phone.SystemTheme;
         public AppPackagingModel PackagingModel => AppPackagingModel.Packaged;
         public LayoutDirection RequestedLayoutDirection => LayoutDirection.LeftToRight;
     }

@@ -1,7 +1,10 @@
 // Stand-in for the phone's user and its other apps: it records what the app asked the browser,
 // launcher, clipboard and SMS composer to do, and answers alerts, prompts and action sheets with
-// the answers a caller queued (cancel when none). Everything is printed.
+// the answers a caller queued (cancel when none), and holds the system's dark/light setting.
+// Everything is printed.
 using System.Collections.Concurrent;
+using Microsoft.Maui;
+using Microsoft.Maui.ApplicationModel;
 
 namespace Android.StandIn;
 
@@ -19,6 +22,23 @@ public static class Phone
     public static ConcurrentQueue<string> Dialogs { get; } = new();
 
     public static string? ClipboardText { get; internal set; }
+
+    private static AppTheme s_systemTheme = AppTheme.Light;
+
+    /// <summary>
+    /// The system's dark/light setting (light at first). Setting it is the user switching it: the
+    /// running app gets the configuration change, as MAUI's Android host passes it on.
+    /// </summary>
+    public static AppTheme SystemTheme
+    {
+        get => s_systemTheme;
+        set
+        {
+            s_systemTheme = value;
+            Print($"system theme {value}");
+            UiThread.Invoke(() => IPlatformApplication.Current?.Application?.ThemeChanged());
+        }
+    }
 
     /// <summary>
     /// Queues the user's answer to the next alert (the accept text to accept), prompt (the text
