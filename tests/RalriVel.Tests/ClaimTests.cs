@@ -283,8 +283,7 @@ public class ClaimTests
 
         // Signed in with another phone (as the login page does it, past its pause between
         // requests): the first phone's claims are gone, shown and stored.
-        web.SendCodeAsync("79005550000").GetAwaiter().GetResult();
-        web.GetTokenAsync("79005550000", TestServer.Get("/standin/sms/79005550000")).GetAwaiter().GetResult();
+        run.SignInByCalls("79005550000");
         run.GoTo("//Main");
         AppRun.OnUi(() => Shell.Current.GoToAsync("//Claims"));
         AppRun.WaitFor(() => vm.Claims.All(c => c.AddressId != 201), "the first phone's claims to go");

@@ -222,18 +222,12 @@ public class NotificationTests
 
         // Back to the first phone (the calls the Login page makes): its log is back, though the
         // server answers as it did before.
-        var web = run.Get<IWebService>();
-        void SignInAgain(string phone)
-        {
-            web.SendCodeAsync(phone).GetAwaiter().GetResult();
-            Assert.Equal(WebResult.OK, web.GetTokenAsync(phone, TestServer.Get($"/standin/sms/{phone}")).GetAwaiter().GetResult().Item1);
-        }
-        SignInAgain("79001234567");
+        Assert.Equal(WebResult.OK, run.SignInByCalls("79001234567"));
         AppRun.OnUi(() => vm.SyncCommand.Execute(null));
         AppRun.WaitFor(() => vm.Messages.Any(m => m.Id == 801), "the first phone's log");
         Assert.Contains(801, Stored(run));
 
-        SignInAgain("79007654321");
+        Assert.Equal(WebResult.OK, run.SignInByCalls("79007654321"));
         AppRun.OnUi(() => vm.SyncCommand.Execute(null));
         AppRun.WaitFor(() => vm.Messages.Count == 1, "the new phone's log");
         Assert.Equal("^804", Ids(vm));

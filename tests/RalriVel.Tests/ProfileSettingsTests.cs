@@ -51,9 +51,7 @@ public class ProfileSettingsTests
         Assert.Contains("ул. Лесная", storage.GetProperty(2).StringValue);
 
         // The same calls the Login page makes, for the second phone.
-        var web = run.Get<IWebService>();
-        web.SendCodeAsync("79007654321").GetAwaiter().GetResult();
-        Assert.Equal(WebResult.OK, web.GetTokenAsync("79007654321", TestServer.Get("/standin/sms/79007654321")).GetAwaiter().GetResult().Item1);
+        Assert.Equal(WebResult.OK, run.SignInByCalls("79007654321"));
 
         Assert.Equal(string.Empty, storage.GetProperty(2).StringValue);
         AppRun.OnUi(() => run.PageModel<ClaimsViewModel>().SyncCommand.Execute(null));

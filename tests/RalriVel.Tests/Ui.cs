@@ -1,3 +1,4 @@
+using RalriVel.Services;
 using RalriVel.ViewModels;
 
 namespace RalriVel.Tests;
@@ -32,5 +33,16 @@ public static class Ui
         page.Find<Entry>(e => e.Keyboard == Keyboard.Numeric).Type(TestServer.Get($"/standin/sms/7{phone}"));
         page.ButtonFor(vm.SendSMSCodeCommand).Click();
         run.WaitForRoute(landing);
+    }
+
+    /// <summary>
+    /// Signs in with the phone (11 digits) by the calls the Login page makes, past its pause
+    /// between code requests; returns the token call's result.
+    /// </summary>
+    public static WebResult SignInByCalls(this AppRun run, string phone)
+    {
+        var web = run.Get<IWebService>();
+        web.SendCodeAsync(phone).GetAwaiter().GetResult();
+        return web.GetTokenAsync(phone, TestServer.Get($"/standin/sms/{phone}")).GetAwaiter().GetResult().result;
     }
 }
