@@ -55,7 +55,8 @@ public class ProfileSettingsTests
 
         Assert.Equal(string.Empty, storage.GetProperty(2).StringValue);
         AppRun.OnUi(() => run.PageModel<ClaimsViewModel>().SyncCommand.Execute(null));
-        AppRun.WaitFor(() => storage.GetRecordList<Claim, int>(c => c.Id).Count == 0, "the old phone's claims dropped");
+        // (The second phone may have claims of its own on the server, made by other tests.)
+        AppRun.WaitFor(() => storage.GetRecordList<Claim, int>(c => c.Id).All(c => c.AddressId == 201), "the old phone's claims dropped");
         run.GoTo("//Main");
         var tree = run.PageModel<MainViewModel>();
         AppRun.WaitFor(() => tree.Tree.Count(h => h.NumSelector == 0) == 1 && tree.Tree[0].Id == 201, "the new phone's address");
