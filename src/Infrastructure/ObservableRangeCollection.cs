@@ -2,7 +2,7 @@ using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
 
-namespace MauiTests.Infrastructure;
+namespace RalriVel.Infrastructure;
 
 /// <summary>
 /// ObservableCollection whose range operations raise a single change notification.

@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.Input;
 using RalriVel.Infrastructure;
 using RalriVel.Models;
 using RalriVel.Services;
-using MauiTests.Infrastructure;
 
 namespace RalriVel.ViewModels;
 

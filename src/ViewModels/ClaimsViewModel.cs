@@ -9,7 +9,7 @@ using RalriVel.Messages;
 using RalriVel.Models;
 using RalriVel.Services;
 using RalriVel.ViewModels.Base;
-using MauiTests.Infrastructure;
+using RalriVel.Infrastructure;
 
 namespace RalriVel.ViewModels {
     public partial class ClaimsViewModel : ViewModelBase {

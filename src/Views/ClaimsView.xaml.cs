@@ -1,6 +1,6 @@
 using RalriVel.Controls;
 using RalriVel.ViewModels;
-using MauiTests.Infrastructure;
+using RalriVel.Infrastructure;
 
 namespace RalriVel.Views;
 
