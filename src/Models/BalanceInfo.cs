@@ -25,5 +25,5 @@ public class BalanceInfo
     public string ContractInfo2 { get; set; }
     public string ContractInfo3 { get; set; }
     public DateTime? StartProvide { get; set; }
-    public List<CardBindnigDTO> CardBindings { get; set; }
+    public List<CardBindingDTO> CardBindings { get; set; }
 }

@@ -32,7 +32,7 @@ public interface IWebService
     /// <summary>
     /// A nullable state lets a call pass no autopayment type.
     /// </summary>
-    Task<(WebResult result, string message, CardBindnigDTO[] bindings)> SetBindingStateAsync(string cardBindingId, AutopaymentTypes? state, CancellationToken cancelToken);
+    Task<(WebResult result, string message, CardBindingDTO[] bindings)> SetBindingStateAsync(string cardBindingId, AutopaymentTypes? state, CancellationToken cancelToken);
 }
 
 /// <summary>

@@ -166,14 +166,14 @@ namespace RalriVel.Services
             return await ProcessTokenAction(async () => await _requestProvider
                 .GetAsync<PaymentState>(cancelToken, uri, _settingsService.AccessToken), cancelToken);
         }
-        public async Task<(WebResult, string, CardBindnigDTO[])> SetBindingStateAsync(string cardBindingId, AutopaymentTypes? state, CancellationToken cancelToken)
+        public async Task<(WebResult, string, CardBindingDTO[])> SetBindingStateAsync(string cardBindingId, AutopaymentTypes? state, CancellationToken cancelToken)
         {
             // A null state is formatted as an empty value, giving "state=".
             string data = $"cardBindingId={cardBindingId}&state={state}";
             string uri = GlobalSetting.Instance.FinancesEndpoint + "/SetBindingState";
 
             return await ProcessTokenAction(async () => await _requestProvider
-                .PostAsync<CardBindnigDTO[]>(cancelToken, uri, _settingsService.AccessToken, data), cancelToken);
+                .PostAsync<CardBindingDTO[]>(cancelToken, uri, _settingsService.AccessToken, data), cancelToken);
         }
         public async Task<(WebResult, string, object)> AcceptOfferAsync(int residentId, int offerId, CancellationToken cancelToken)
         {

@@ -37,8 +37,8 @@ public partial class CardBindingViewModel: ViewModels.Base.ViewModelBase
         return base.InitializeAsync();
     }
 
-    public ObservableRangeCollection<CardBindnigDTO> Cards { get; } = 
-        new ObservableRangeCollection<CardBindnigDTO>();
+    public ObservableRangeCollection<CardBindingDTO> Cards { get; } = 
+        new ObservableRangeCollection<CardBindingDTO>();
 
     public override Task DisappearAsync()
     {
@@ -51,7 +51,7 @@ public partial class CardBindingViewModel: ViewModels.Base.ViewModelBase
     }
 
     [RelayCommand]
-    private async Task DeleteAsync(CardBindnigDTO? card)
+    private async Task DeleteAsync(CardBindingDTO? card)
     {
         // A null state asks the service to delete the binding.
         if (card != null)
@@ -59,14 +59,14 @@ public partial class CardBindingViewModel: ViewModels.Base.ViewModelBase
     }
 
     [RelayCommand]
-    private async Task MainAsync(CardBindnigDTO? card)
+    private async Task MainAsync(CardBindingDTO? card)
     {
         if (card != null)
             await SetCardState(card.CardBindingId, AutopaymentTypes.Main);
     }
 
     [RelayCommand]
-    private async Task SwitchAsync(CardBindnigDTO? card)
+    private async Task SwitchAsync(CardBindingDTO? card)
     {
         if (card != null)
             if (card.Autopayment != AutopaymentTypes.NotUsed)
@@ -82,7 +82,7 @@ public partial class CardBindingViewModel: ViewModels.Base.ViewModelBase
         // Unlike the balance page, IsBusy is set directly here, so this method is expected to
         // start on the main thread.
         IsBusy = true;
-        (WebResult result, string? msg, CardBindnigDTO[]? cards) soap;
+        (WebResult result, string? msg, CardBindingDTO[]? cards) soap;
         using (CancellationTokenSource newCTS = new CancellationTokenSource(new TimeSpan(0, 0, 45)))
         {
             _tokenSource = newCTS;

@@ -100,7 +100,7 @@ internal sealed class SeedContract
     public List<CardBinding> Cards { get; set; } = [];
 }
 
-/// <summary>Seed form and wire form are the same (the app's CardBindnigDTO).</summary>
+/// <summary>Seed form and wire form are the same (the app's CardBindingDTO).</summary>
 internal sealed class CardBinding
 {
     public string CardBindingId { get; set; } = "";

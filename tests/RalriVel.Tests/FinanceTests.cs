@@ -196,7 +196,7 @@ public class FinanceTests
         => row.GetVisualTreeDescendants().OfType<Image>().Single(i => (i.Source as FileImageSource)?.File == file);
 
     /// <summary>Taps a view of the card's row as the list's template builds it.</summary>
-    private static void Tap(CollectionView list, CardBindnigDTO card, Func<View, View> target) => AppRun.OnUi(() =>
+    private static void Tap(CollectionView list, CardBindingDTO card, Func<View, View> target) => AppRun.OnUi(() =>
     {
         var row = (View)list.ItemTemplate.CreateContent();
         row.BindingContext = card;

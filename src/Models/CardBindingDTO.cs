@@ -4,7 +4,7 @@ using SQLite;
 
 namespace RalriVel.Models;
 
-public class CardBindnigDTO : INotifyPropertyChanged
+public class CardBindingDTO : INotifyPropertyChanged
 {
 	public string CardBindingId { get; set; }
 	public string MaskedPan { get; set; }
