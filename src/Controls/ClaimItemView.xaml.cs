@@ -11,7 +11,7 @@ public partial class ClaimItemView : ContentView
 		InitializeComponent();
 	}
 
-	#region ColorPriperties
+	#region ColorProperties
 	public static readonly BindableProperty DefaultColorProperty = BindableProperty.Create(
 			propertyName: nameof(DefaultColor),
 			returnType: typeof(Color),
@@ -52,7 +52,7 @@ public partial class ClaimItemView : ContentView
 	private void ContentView_BindingContextChanged(object sender, EventArgs e)
 	{
 		if(_source != null)
-			_source.PropertyChanged -= ClaimItemProperyChanged;
+			_source.PropertyChanged -= ClaimItemPropertyChanged;
 		
 		// Listeners are per row and the view is reused as the list recycles it, so the handler is
 		// detached from the old item before the new context is taken; otherwise an old item would
@@ -61,11 +61,11 @@ public partial class ClaimItemView : ContentView
 		if (_source != null)
 		{
 			RunFormat();
-			_source.PropertyChanged += ClaimItemProperyChanged;			
+			_source.PropertyChanged += ClaimItemPropertyChanged;			
 		}
 	}
 
-	private void ClaimItemProperyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+	private void ClaimItemPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
 	{
 		switch (e.PropertyName)
 		{

@@ -45,7 +45,7 @@ public partial class ClaimRowView : ContentView
         if (sender == null) return;
         var claim = (ClaimItem?)((ContentView)sender).BindingContext;
         
-        if (_source != null) _source.PropertyChanged -= ClaimItemProperyChanged;
+        if (_source != null) _source.PropertyChanged -= ClaimItemPropertyChanged;
         
         _source = claim;
         _drawable.Item = claim;
@@ -57,11 +57,11 @@ public partial class ClaimRowView : ContentView
         indicator.IsVisible = isBusy;
         indicator.IsRunning = isBusy;
 
-        claim.PropertyChanged += ClaimItemProperyChanged;
+        claim.PropertyChanged += ClaimItemPropertyChanged;
 
         gv.Invalidate();
     }
-    private void ClaimItemProperyChanged(object? sender, PropertyChangedEventArgs e)
+    private void ClaimItemPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         // Only properties that the drawable paints cause a redraw; IsBusy drives the spinner alone
         // and needs no repaint.

@@ -80,7 +80,7 @@ public partial class SnapshotView : ContentView
         {
             // Unsubscribe first so updates from a previously bound snapshot no longer reach this
             // control.
-            _source.PropertyChanged -= SnapshotProperyChanged;
+            _source.PropertyChanged -= SnapshotPropertyChanged;
         }
 
         // Cleared before rebinding so a stale camera is not drawn while the new one loads.
@@ -94,12 +94,12 @@ public partial class SnapshotView : ContentView
             // image.
             _cams.AddOrUpdate(_source.CameraID, new CamRec() { ControlId = _controlId }, (_, old) => { old.ControlId = _controlId; return old; });
             _drawable.CameraId = _source.CameraID;
-            _source.PropertyChanged += SnapshotProperyChanged;
+            _source.PropertyChanged += SnapshotPropertyChanged;
             gv.Invalidate();
         }
     }
 
-    private void SnapshotProperyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+    private void SnapshotPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
         if (e.PropertyName != nameof(Snapshot.Image)) return;
 
@@ -109,7 +109,7 @@ public partial class SnapshotView : ContentView
 
             if (_source is not null)
             {
-                _source.PropertyChanged -= SnapshotProperyChanged;
+                _source.PropertyChanged -= SnapshotPropertyChanged;
                 _source = null;
             }
 

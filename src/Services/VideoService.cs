@@ -299,24 +299,24 @@ namespace RalriVel.Services
             }
         }
 
-        private int ScanBytes(byte[] buffer, byte[] searsh, int start, int length)
+        private int ScanBytes(byte[] buffer, byte[] search, int start, int length)
         {
-            int searshLength = searsh.Length;
-            int scanEnd = start + length - searshLength;
-            byte find0 = searsh[0];
+            int searchLength = search.Length;
+            int scanEnd = start + length - searchLength;
+            byte find0 = search[0];
             int findLen;
             for (int i = start; i < scanEnd; i++)
             {
                 if (buffer[i] == find0)
                 {
-                    for (findLen = 1; findLen < searshLength; findLen++)
+                    for (findLen = 1; findLen < searchLength; findLen++)
                     {
-                        if (buffer[i + findLen] != searsh[findLen])
+                        if (buffer[i + findLen] != search[findLen])
                         {
                             break;
                         }
                     }
-                    if (findLen == searshLength)
+                    if (findLen == searchLength)
                     {
                         return i;
                     }

@@ -10,18 +10,18 @@ public class IsTrueSMSCodeRule<T> : IValidationRule<T>
         {
             // Russian plural ending for the digit count: 1 → "цифра", 4 → "цифры", 6 → "цифр".
             // Setting the message has no effect.
-            if (ValidationLegth % 10 == 1)
-                return $"{ValidationLegth} цифра";
-            if (ValidationLegth % 10 < 5)
-                return $"{ValidationLegth} цифры";
-            return $"{ValidationLegth} цифр";
+            if (ValidationLength % 10 == 1)
+                return $"{ValidationLength} цифра";
+            if (ValidationLength % 10 < 5)
+                return $"{ValidationLength} цифры";
+            return $"{ValidationLength} цифр";
         }
         set
         {
         }
     }
 
-    public int ValidationLegth { get; set; }
+    public int ValidationLength { get; set; }
 
     public bool Check(T value)
     {
@@ -32,7 +32,7 @@ public class IsTrueSMSCodeRule<T> : IValidationRule<T>
         if (string.IsNullOrWhiteSpace(str))
             return false;
 
-        // Only digits and exactly ValidationLegth of them.
-        return Regex.IsMatch(str, @"^[0-9]+$") && str.Length == ValidationLegth;
+        // Only digits and exactly ValidationLength of them.
+        return Regex.IsMatch(str, @"^[0-9]+$") && str.Length == ValidationLength;
     }
 }

@@ -145,7 +145,7 @@ namespace RalriVel.ViewModels {
 
         [RelayCommand]
         private void Sync() {
-            IncermentSyncRotate();
+            IncrementSyncRotate();
 
             // Pull to refresh asks the server at once, not only when the next query is due.
             _claimService.CheckSync(true);

@@ -74,7 +74,7 @@ public partial class FCMLogViewModel : ViewModelBase
     [RelayCommand]
     private void Sync()
     {
-        IncermentSyncRotate();
+        IncrementSyncRotate();
 
         RunWork(() => RunSync(force: true));
 

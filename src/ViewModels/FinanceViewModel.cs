@@ -16,7 +16,7 @@ public partial class FinanceViewModel : ViewModelBase
 
     private readonly FinanceViewState _state;
     private readonly IAddressService _addressService;
-    private int _lastOpentdId;
+    private int _lastOpenedId;
     private bool _openDisabled;
 
     #endregion Fields
@@ -75,7 +75,7 @@ public partial class FinanceViewModel : ViewModelBase
 
                     if (_addressService.CheckSync().ByIdDict.TryGetValue(id, out var address))
                     {
-                        _lastOpentdId = id;
+                        _lastOpenedId = id;
                         NavigateTo("Balance", "Address", address);
                     }
                 }
@@ -101,7 +101,7 @@ public partial class FinanceViewModel : ViewModelBase
                 && item is Address address
                 && address.EnableContracts)
             {
-                _lastOpentdId = address.Id;
+                _lastOpenedId = address.Id;
                 // The result is cleared so a later return to the page does not reopen the same
                 // address.
                 QueryParams.Clear();
@@ -136,22 +136,22 @@ public partial class FinanceViewModel : ViewModelBase
 
             var last = _state.LastAddresses;
 
-            if (_lastOpentdId == 0)
+            if (_lastOpenedId == 0)
             {
-                if (last.Count > 0) _lastOpentdId = _state.LastAddresses[0];
+                if (last.Count > 0) _lastOpenedId = _state.LastAddresses[0];
             }
             else
             {
                 if (last.Count > 0)
                 {
-                    if (_state.LastAddresses[0] != _lastOpentdId)
+                    if (_state.LastAddresses[0] != _lastOpenedId)
                     {
-                        _state.LastAddresses.Remove(_lastOpentdId);
-                        _state.LastAddresses.Insert(0, _lastOpentdId);
+                        _state.LastAddresses.Remove(_lastOpenedId);
+                        _state.LastAddresses.Insert(0, _lastOpenedId);
                         while (_state.LastAddresses.Count > 5) _state.LastAddresses.RemoveAt(5);
                     }
                 }
-                else _state.LastAddresses.Insert(0, _lastOpentdId);
+                else _state.LastAddresses.Insert(0, _lastOpenedId);
             }
 
             for (int i = 0; i < last.Count; i++)
@@ -177,15 +177,15 @@ public partial class FinanceViewModel : ViewModelBase
             }
             OnPropertyChanged(nameof(IsLastPresented));
 
-            if (last.Count > 0 && _lastOpentdId != last[0])
+            if (last.Count > 0 && _lastOpenedId != last[0])
             {
-                _lastOpentdId = last[0];
+                _lastOpenedId = last[0];
             }
 
-            // Keeps _lastOpentdId equal to the front entry, or 0 when the list is empty, so the
+            // Keeps _lastOpenedId equal to the front entry, or 0 when the list is empty, so the
             // next pass does not push back an id that was dropped.
-            if (last.Count == 0) _lastOpentdId = 0;
-            else if (_lastOpentdId != last[0]) _lastOpentdId = last[0];
+            if (last.Count == 0) _lastOpenedId = 0;
+            else if (_lastOpenedId != last[0]) _lastOpenedId = last[0];
         });
     }
 

@@ -66,7 +66,7 @@ namespace RalriVel.ViewModels
         /// Shared by every instance; SendPhoneAsync switches it between 6 digits for SMS and 4 for
         /// a call.
         /// </summary>
-        private static readonly IsTrueSMSCodeRule<string> _codeRule = new() { ValidationLegth = 6 };
+        private static readonly IsTrueSMSCodeRule<string> _codeRule = new() { ValidationLength = 6 };
 
         /// <summary>
         /// Earliest time a new code submission is accepted, which blocks double taps; the lock
@@ -325,12 +325,12 @@ namespace RalriVel.ViewModels
                     _sendSMSAttempts = SMS_ATTEMPTS;
                     if (delivery is null or "sms")
                     {
-                        _codeRule.ValidationLegth = 6;
+                        _codeRule.ValidationLength = 6;
                         TransportInfo = "На Ваш номер отправлено СМС с кодом";
                     }
                     else
                     {
-                        _codeRule.ValidationLegth = 4;
+                        _codeRule.ValidationLength = 4;
                         TransportInfo = "Сейчас Вам поступит звонок с номера " + delivery + ". Введите последние 4 цифры номера.";
                     }
                     IsCodeInput = true;
@@ -441,7 +441,7 @@ namespace RalriVel.ViewModels
                     // The code length is not saved, so it is worked out again from the call text
                     // set in SendPhoneAsync.
                     if (TransportInfo?.EndsWith("4 цифры номера.") ?? false)
-                        _codeRule.ValidationLegth = 4;
+                        _codeRule.ValidationLength = 4;
                 }
             }
 

@@ -156,7 +156,7 @@ public partial class MainViewModel : ViewModelBase
     [RelayCommand]
     private void Sync()
     {
-        IncermentSyncRotate();
+        IncrementSyncRotate();
         RunWork(() => RefreshCamsByScroll(_firstIndex, _lastIndex, true));
         // Pull to refresh asks the server at once, not only when the next query is due.
         _addressService.CheckSync(true);

@@ -13,11 +13,11 @@ public partial class ClaimsView : ContentPageBase
 
         // The page subscribes to the view model's change events and never unsubscribes, so the
         // view model keeps this page reachable for as long as it lives.
-        viewModel.PropertyChanged += SyncProperyChanged;
+        viewModel.PropertyChanged += SyncPropertyChanged;
     }
 
     void
-    SyncProperyChanged( object sender, System.ComponentModel.PropertyChangedEventArgs e )
+    SyncPropertyChanged( object sender, System.ComponentModel.PropertyChangedEventArgs e )
     {
         if( e.PropertyName != "SyncScrollToStart" )
             return;

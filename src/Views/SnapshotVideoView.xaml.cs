@@ -33,7 +33,7 @@ public partial class SnapshotVideoView : ContentPageBase
         gv.Drawable = _drawable;
     }
 
-    private void SnapshotProperyChanged(object? sender, PropertyChangedEventArgs e)
+    private void SnapshotPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         if (e.PropertyName == "Image") RefreshImage();
     }
@@ -90,14 +90,14 @@ public partial class SnapshotVideoView : ContentPageBase
     {
         if (_source is not null)
         {
-            _source.PropertyChanged -= SnapshotProperyChanged;
+            _source.PropertyChanged -= SnapshotPropertyChanged;
         }
         // Unsubscribe first so a replaced snapshot never keeps calling into this page; a null
         // sender leaves the source null.
         _source = (sender as GraphicsView)?.BindingContext as RalriVel.Models.Snapshot;
         if (_source is not null)
         {
-            _source.PropertyChanged += SnapshotProperyChanged;
+            _source.PropertyChanged += SnapshotPropertyChanged;
             RefreshImage();
         }
     }

@@ -23,13 +23,13 @@ public class RulesTests
     [Fact]
     public void SmsCodeRuleFollowsTheTransportLength()
     {
-        var rule = new IsTrueSMSCodeRule<string> { ValidationLegth = 6 };
+        var rule = new IsTrueSMSCodeRule<string> { ValidationLength = 6 };
         Assert.True(rule.Check("123456"));
         Assert.False(rule.Check("1234"));
         Assert.False(rule.Check("12a456"));
         Assert.Equal("6 цифр", rule.ValidationMessage);
 
-        rule.ValidationLegth = 4;
+        rule.ValidationLength = 4;
         Assert.True(rule.Check("4567"));
         Assert.False(rule.Check("123456"));
         Assert.Equal("4 цифры", rule.ValidationMessage);

@@ -21,7 +21,7 @@ public interface IViewModelBase : IQueryAttributable
 
     Task DisappearAsync();
     Task InitializeAsync();
-    void ScrolledTo(string token, int firstPos, int lsatPos);
+    void ScrolledTo(string token, int firstPos, int lastPos);
     /// <summary>
     /// Defaults follow MAUI's DisplayPromptAsync, where a maxLength of -1 means no length limit.
     /// </summary>

@@ -91,7 +91,7 @@ public abstract partial class ViewModelBase : ObservableObject, IViewModelBase, 
                         return;
 
                     if (_syncIsStarted)
-                        IncermentSyncRotate();
+                        IncrementSyncRotate();
 
                     Task.Delay(100).Wait();
                 }
@@ -108,7 +108,7 @@ public abstract partial class ViewModelBase : ObservableObject, IViewModelBase, 
         return Task.CompletedTask;
     }
 
-    public virtual void ScrolledTo(string? token, int firstPos, int lsatPos)
+    public virtual void ScrolledTo(string? token, int firstPos, int lastPos)
     {
         //do nothing
     }
@@ -211,7 +211,7 @@ public abstract partial class ViewModelBase : ObservableObject, IViewModelBase, 
     /// <summary>
     /// Steps 30 degrees backwards and wraps, e.g. 0 → -30 → 330, giving twelve positions.
     /// </summary>
-    protected void IncermentSyncRotate()
+    protected void IncrementSyncRotate()
     {
         var degree = SyncRotate;
         degree -= 30;
