@@ -10,5 +10,5 @@ public interface IVideoService
     Task RefreshAsync(Snapshot snapshot, CancellationToken token);
     Task PlayAsync(Snapshot snapshot, CancellationToken token);
     Task PlaySingleAsync(Snapshot snapshot, CancellationToken token);
-    Task PlaySingleAsync2(Snapshot snapshot, CancellationToken token);
+    Task PlaySingleByJpegMarkersAsync(Snapshot snapshot, CancellationToken token);
 }

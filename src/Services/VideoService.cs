@@ -13,7 +13,7 @@ namespace RalriVel.Services
         private const string D1Resolution = "704x576";
         private const string HdResolution = "1280x720";
         private const string SnapshotApiMethod = "snapshot";
-        private const string MpegApiMethod = "mjpeg";
+        private const string MjpegApiMethod = "mjpeg";
 
         static readonly HttpClient _httpClient;
         private ISettingsService _settingsService;
@@ -105,7 +105,7 @@ namespace RalriVel.Services
 
             CheckPassword(snapshot);
 
-            string uri = snapshot.Cam.GetUri(MpegApiMethod, CurrResolution, _settingsService.State.VideoRate);
+            string uri = snapshot.Cam.GetUri(MjpegApiMethod, CurrResolution, _settingsService.State.VideoRate);
             int downloadedBytes = 0;
             int stopLength = 1024 * 1024 - 1024 * 8;
             try
@@ -132,13 +132,13 @@ namespace RalriVel.Services
                 int bytesRead;
                 while ((bytesRead = await stream.ReadAsync(loadBuffer, downloadedBytes, 8192, token)) > 0)
                 {
-                    int userIndex = ScanBytes(loadBuffer, boundaryBytes, downloadedBytes, bytesRead);
-                    if (userIndex == 0)
+                    int boundaryIndex = ScanBytes(loadBuffer, boundaryBytes, downloadedBytes, bytesRead);
+                    if (boundaryIndex == 0)
                     {
-                        userIndex = ScanBytes(loadBuffer, boundaryBytes, boundaryLength, bytesRead - boundaryLength);
+                        boundaryIndex = ScanBytes(loadBuffer, boundaryBytes, boundaryLength, bytesRead - boundaryLength);
                     }
 
-                    if (userIndex == -1)
+                    if (boundaryIndex == -1)
                     {
                         downloadedBytes += bytesRead;
                         if (downloadedBytes < stopLength)
@@ -155,7 +155,7 @@ namespace RalriVel.Services
                     }
                     else
                     {
-                        int jpegStart = ScanBytes(loadBuffer, JpegHeader, 0, userIndex);
+                        int jpegStart = ScanBytes(loadBuffer, JpegHeader, 0, boundaryIndex);
                         if (jpegStart == -1)
                         {
                             downloadedBytes = 0;
@@ -167,7 +167,7 @@ namespace RalriVel.Services
                             continue;
                         }
 
-                        int imageStart = userIndex + boundaryLength;
+                        int imageStart = boundaryIndex + boundaryLength;
                         if (imageStart < downloadedBytes + bytesRead)
                         {
                             downloadedBytes = bytesRead - (imageStart - downloadedBytes);
@@ -187,12 +187,11 @@ namespace RalriVel.Services
                         showBuffer = loadBuffer;
                         loadBuffer = buf;
 
-                        int len = userIndex - jpegStart;
+                        int len = boundaryIndex - jpegStart;
                         var imageReserved = snapshot.ImageReserved;
-                        int reqLength = len;
-                        if (imageReserved is null || imageReserved.Length < reqLength)
+                        if (imageReserved is null || imageReserved.Length < len)
                         {
-                            imageReserved = new byte[reqLength + 8192];
+                            imageReserved = new byte[len + 8192];
                             snapshot.ImageReserved = imageReserved;
                         }
                         Buffer.BlockCopy(showBuffer, jpegStart, imageReserved, 0, len);
@@ -205,7 +204,7 @@ namespace RalriVel.Services
             }
         }
 
-        public async Task PlaySingleAsync2(Snapshot snapshot, CancellationToken token)
+        public async Task PlaySingleByJpegMarkersAsync(Snapshot snapshot, CancellationToken token)
         {
             if (snapshot is null || snapshot.Cam is null || snapshot!.Cam.Host is null || snapshot.Cam.Password is null)
             {
@@ -214,7 +213,7 @@ namespace RalriVel.Services
 
             CheckPassword(snapshot);
 
-            string uri = snapshot.Cam.GetUri(MpegApiMethod, CurrResolution, _settingsService.State.VideoRate);
+            string uri = snapshot.Cam.GetUri(MjpegApiMethod, CurrResolution, _settingsService.State.VideoRate);
             int downloadedBytes = 0;
             int stopLength = 1024*1024-1024*8;
             try
@@ -283,10 +282,9 @@ namespace RalriVel.Services
 
                         int len = jpegStop - jpegStart + 1;
                         var imageReserved = snapshot.ImageReserved;
-                        int reqLength = len;
-                        if (imageReserved is null || imageReserved.Length < reqLength)
+                        if (imageReserved is null || imageReserved.Length < len)
                         {
-                            imageReserved = new byte[reqLength + 8192];
+                            imageReserved = new byte[len + 8192];
                             snapshot.ImageReserved = imageReserved;
                         }
                         Buffer.BlockCopy(showBuffer, jpegStart, imageReserved, 0, len);

@@ -108,7 +108,7 @@ namespace RalriVel.ViewModels
             Task.Run(async () =>
             {
                 // Snapshot is not null-checked here; the fetch relies on the service handling it.
-                await _videoService.PlaySingleAsync2(Snapshot!, token);
+                await _videoService.PlaySingleByJpegMarkersAsync(Snapshot!, token);
             });
 
             return base.InitializeAsync();
