@@ -127,16 +127,16 @@ public class ClaimService : IClaimService
                     // Seconds until activation. For example, 7500 s gives "2ч. 5мин." (7500/3600 =
                     // 2, 7500%3600/60 = 5). From 61 to 3660 s only minutes are shown, from 16 to
                     // 60 s "within a minute", and at 15 s or less the server message stays.
-                    var beginTime = (int)(claim.BeginTime - DateTime.UtcNow).TotalSeconds;
-                    if (beginTime > 3660)
+                    var secondsToBegin = (int)(claim.BeginTime - DateTime.UtcNow).TotalSeconds;
+                    if (secondsToBegin > 3660)
                     {
-                        message = $"Заявка создана, но будет активирована через {beginTime / 3600}ч. {beginTime % 3600 / 60}мин.";
+                        message = $"Заявка создана, но будет активирована через {secondsToBegin / 3600}ч. {secondsToBegin % 3600 / 60}мин.";
                     }
-                    else if (beginTime > 60)
+                    else if (secondsToBegin > 60)
                     {
-                        message = $"Заявка создана, но будет активирована через {beginTime / 60}мин.";
+                        message = $"Заявка создана, но будет активирована через {secondsToBegin / 60}мин.";
                     }
-                    else if (beginTime > 15)
+                    else if (secondsToBegin > 15)
                     {
                         message = "Заявка создана, но будет активирована в течение минуты";
                     }
@@ -351,12 +351,12 @@ public class ClaimService : IClaimService
         }
         Task.Run(async () =>
         {
-            Func<Task>? action;
+            Func<Task>? work;
             while (true)
             {
                 lock (_worksLocker)
                 {
-                    if (!_works.TryDequeue(out action))
+                    if (!_works.TryDequeue(out work))
                     {
                         _workerStarted = false;
                         break;
@@ -364,7 +364,7 @@ public class ClaimService : IClaimService
                 }
                 try
                 {
-                    await action();
+                    await work();
                 }
                 catch { }
             }

@@ -11,9 +11,9 @@ public interface IWebService
     /// <summary>
     /// Sign-in calls take no cancellation token, unlike the other calls.
     /// </summary>
-    Task<(WebResult result, string message, string bearerToken)> SendCodeAsync(string phone);
-    Task<(WebResult result, string bearerToken)> GetTokenAsync(string phone, string code);
-    Task<(WebResult result, string message, string accounts)> GetAddressesAsync(CancellationToken token);
+    Task<(WebResult result, string message, string transport)> SendCodeAsync(string phone);
+    Task<(WebResult result, string message)> GetTokenAsync(string phone, string code);
+    Task<(WebResult result, string message, string jsonData)> GetAddressesAsync(CancellationToken token);
     /// <summary>
     /// The third element is an object named empty: this call yields only a status and a message.
     /// </summary>
@@ -28,7 +28,7 @@ public interface IWebService
     Task<(WebResult result, string message, PaymentURL obj)> CreatePaymentAsync(int contractId, int amount, bool saveBindings, string app, CancellationToken cancelToken);
     Task<(WebResult result, string message, PaymentState obj)> ResumePaymentAsync(string orderId, string bankInvoiceId, bool isSuccess, CancellationToken cancelToken);
     Task<(WebResult result, string message, object empty)> AcceptOfferAsync(int residentId, int offerId, CancellationToken cancelToken);
-    Task<(WebResult result, string message, string sended)> FCMSyncAsync(string fcmToken, string oldToken, CancellationToken cancelToken);
+    Task<(WebResult result, string message, string jsonData)> FCMSyncAsync(string fcmToken, string oldToken, CancellationToken cancelToken);
     /// <summary>
     /// A nullable state lets a call pass no autopayment type.
     /// </summary>

@@ -198,7 +198,7 @@ public class NotificationService : INotificationService
         try
         {
             // Отправка токена на сервер
-            (var result, var code, var json) = await _webService.FCMSyncAsync(token, _settingsService.FCMSendedToken, cts.Token);
+            (var result, var message, var json) = await _webService.FCMSyncAsync(token, _settingsService.FCMSendedToken, cts.Token);
             if (result == WebResult.OK)
             {
                 _settingsService.SaveFCMToken(token, null); // Токен доставлен без ошибок. Запоминаем факт успешной доставки
@@ -206,7 +206,7 @@ public class NotificationService : INotificationService
 
             if (result != WebResult.OK)
             {
-                qs = new NotificationQueryState(result, qs.Queried, DateTime.Now, code, qs.SortedList, qs.ByIdDict);
+                qs = new NotificationQueryState(result, qs.Queried, DateTime.Now, message, qs.SortedList, qs.ByIdDict);
                 return;
             }
 

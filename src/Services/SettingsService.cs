@@ -56,12 +56,12 @@ namespace RalriVel.Services
             _dBStorage.Initialize(_baseToken);
             if (State is null)
             {
-                var ss = _dBStorage.GetProperty((int)AppPropertyInd.State)?.StringValue;
-                if (!string.IsNullOrEmpty(ss))
+                var stateJson = _dBStorage.GetProperty((int)AppPropertyInd.State)?.StringValue;
+                if (!string.IsNullOrEmpty(stateJson))
                 {
                     try
                     {
-                        State = JsonSerializer.Deserialize<AppState>(ss);
+                        State = JsonSerializer.Deserialize<AppState>(stateJson);
                     }
                     catch (Exception)
                     {
@@ -100,8 +100,7 @@ namespace RalriVel.Services
             _accessToken = token.AccessToken ?? string.Empty;
             Preferences.Default.Set(keyAccessToken, _accessToken);
             _tokenExpires = token.Expires;
-            var ticks = _tokenExpires.Ticks;
-            Preferences.Default.Set(keyTokenExpires, ticks);
+            Preferences.Default.Set(keyTokenExpires, _tokenExpires.Ticks);
             if (phone != null)
             {
                 if (_phone != phone)
@@ -140,8 +139,7 @@ namespace RalriVel.Services
         public void SaveState()
         {
             WeakReferenceMessenger.Default.Send(new SaveState(State));
-            var ss = JsonSerializer.Serialize(State);
-            _dBStorage.SaveAppProperty((int)AppPropertyInd.State, ss);
+            _dBStorage.SaveAppProperty((int)AppPropertyInd.State, JsonSerializer.Serialize(State));
         }
         public bool ChangeTestingMode(string code)
         {
