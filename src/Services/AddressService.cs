@@ -56,9 +56,9 @@ public class AddressService : IAddressService
 
         List<Address> list = null;
         Dictionary<int, Address> dict = null;
-        // Property 2 holds the last address JSON from the server; the same key is written in
+        // The UserData property holds the last address JSON from the server; the same key is written in
         // QueryAddressesAsync.
-        string addrJson = storage.GetProperty(2)?.StringValue;
+        string addrJson = storage.GetProperty((int)AppPropertyInd.UserData)?.StringValue;
         if (!string.IsNullOrEmpty(addrJson))
         {
             try
@@ -197,7 +197,7 @@ public class AddressService : IAddressService
                 if (_addrCTS != cts)
                     return;
                 _addrJson = webResult.Item3;
-                _settingsService.Storage.SaveAppProperty(2, webResult.Item3);
+                _settingsService.Storage.SaveAppProperty((int)AppPropertyInd.UserData, webResult.Item3);
                 Dictionary<int, Address> addrDict = addrList.ToDictionary(a => a.Id);
 
                 addrList.Sort(CompareAddrByName);

@@ -21,7 +21,7 @@ public class AppState
     /// <summary>
     /// Default resolution setting; meaning of the value depends on the consumer.
     /// </summary>
-    public int Resolution { get; set; } = 1;
+    public int Resolution { get; set; } = (int)VideoResolution.Medium;
 
     /// <summary>
     /// Default video rate used until the user changes it.

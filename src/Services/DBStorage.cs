@@ -47,7 +47,7 @@ public class DBStorage : IDBStorage
         {
             if (!string.IsNullOrEmpty(_baseToken))
             {
-                SaveAppProperty(2, null, 0);
+                SaveAppProperty((int)AppPropertyInd.UserData, null, 0);
                 _connection.DeleteAll<Snapshot>();
                 _connection.DeleteAll<Claim>();
                 _connection.DeleteAll<FCMLog>();
