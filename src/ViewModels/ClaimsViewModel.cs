@@ -218,7 +218,7 @@ namespace RalriVel.ViewModels {
             var remove = new System.Collections.Generic.List<ClaimItem>();
             var insert = new System.Collections.Generic.List<ClaimItem>();
 
-            var saa = cs.SortedList;
+            var serverClaims = cs.SortedList;
             var index = 0;
             var srcIndex = 0;
             while (true) {
@@ -226,12 +226,12 @@ namespace RalriVel.ViewModels {
                 // queued for appending after the loop.
                 if (index >= Claims.Count) {
                     // add new srcIndex..^0
-                    insert.AddRange(saa.Skip(srcIndex).Select(c => new ClaimItem(c)));
+                    insert.AddRange(serverClaims.Skip(srcIndex).Select(c => new ClaimItem(c)));
                     break;
                 }
                 // Server list exhausted: queued inserts go in at the current position, and every
                 // row from here on no longer exists on the server.
-                if (srcIndex >= saa.Count) {
+                if (srcIndex >= serverClaims.Count) {
                     // insert
                     if (insert.Count >= 0) {
                         Claims.InsertRange(insert, index);
@@ -242,14 +242,14 @@ namespace RalriVel.ViewModels {
                     remove.AddRange(Claims.Skip(index));
                     break;
                 }
-                var ca = saa[srcIndex];
-                var ci = Claims[index];
+                var serverClaim = serverClaims[srcIndex];
+                var item = Claims[index];
 
-                if (ci.IsHeader) {
+                if (item.IsHeader) {
                     index++;
-                } else if (ci.Id < ca.Id) {
+                } else if (item.Id < serverClaim.Id) {
                     // insert
-                    insert.Add(new ClaimItem(ca));
+                    insert.Add(new ClaimItem(serverClaim));
                     srcIndex++;
                 } else {    // progress
                     if (insert.Count >= 0) {
@@ -257,14 +257,14 @@ namespace RalriVel.ViewModels {
                         index += insert.Count;
                         insert.Clear();
                     }
-                    if (ci.Id == ca.Id) {
+                    if (item.Id == serverClaim.Id) {
                         // synchro
-                        ci.Synchronize(ca);
+                        item.Synchronize(serverClaim);
                         srcIndex++;
                         index++;
                     } else {
                         // remove
-                        remove.Add(ci);
+                        remove.Add(item);
                         index++;
                     }
                 }
@@ -283,39 +283,39 @@ namespace RalriVel.ViewModels {
 
 
             // sync headers
-            ClaimItem? ch = null;
-            var chi = 0;
-            for (int lri = 0; lri < Claims.Count; lri++) {
-                var cl = Claims[lri];
+            ClaimItem? header = null;
+            var headerIndex = 0;
+            for (int i = 0; i < Claims.Count; i++) {
+                var cl = Claims[i];
                 if (cl.IsHeader) {
                     // A header directly after the previous header means the earlier one has no
-                    // claims left; the later one is dropped and lri steps back so the shifted row
+                    // claims left; the later one is dropped and i steps back so the shifted row
                     // is not skipped.
-                    if (ch is null || chi < lri - 1) {
+                    if (header is null || headerIndex < i - 1) {
                         // first or all claims on this header remove
-                        ch = cl;
-                        chi = lri;
+                        header = cl;
+                        headerIndex = i;
                     } else {
-                        Claims.RemoveAt(lri);
-                        lri--;
+                        Claims.RemoveAt(i);
+                        i--;
                     }
                 } else {
-                    if (ch is not null) {
-                        if (cl.CreateDate == ch.CreateDate) {
+                    if (header is not null) {
+                        if (cl.CreateDate == header.CreateDate) {
                             // belong to date header
                             continue;
-                        } else if (chi == lri - 1) {
+                        } else if (headerIndex == i - 1) {
                             // only one claim on date, update date
-                            ch.ChangeHeaderDate(cl.Claim.Created);
+                            header.ChangeHeaderDate(cl.Claim.Created);
                             continue;
                         }
                     }
 
-                    ch = new(cl.Claim.Created);
-                    chi = lri;
-                    // Inserting at lri pushes the claim to lri + 1, so the next pass checks it
+                    header = new(cl.Claim.Created);
+                    headerIndex = i;
+                    // Inserting at i pushes the claim to i + 1, so the next pass checks it
                     // against the new header, which has the same date.
-                    Claims.Insert(lri, ch);
+                    Claims.Insert(i, header);
                 }
             }
         }
