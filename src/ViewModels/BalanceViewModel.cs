@@ -99,8 +99,7 @@ public partial class BalanceViewModel: ViewModels.Base.ViewModelBase
             // Registering this source lets DisappearAsync cancel the accept request; DisposeToken
             // clears it only if no newer source replaced it.
             _tokenSource = newCTS;
-            var cancelToken = newCTS.Token;
-            (result, msg, _) = await _webService.AcceptOfferAsync(_balanceInfo!.ResidentId, _balanceInfo.OfferId.GetValueOrDefault(), cancelToken);
+            (result, msg, _) = await _webService.AcceptOfferAsync(_balanceInfo!.ResidentId, _balanceInfo.OfferId.GetValueOrDefault(), newCTS.Token);
             DisposeToken(newCTS);
         }
         Microsoft.Maui.ApplicationModel.MainThread.BeginInvokeOnMainThread(() =>
@@ -176,8 +175,7 @@ public partial class BalanceViewModel: ViewModels.Base.ViewModelBase
             using (CancellationTokenSource newCTS = new CancellationTokenSource(new TimeSpan(0, 0, 45)))
             {
                 _tokenSource = newCTS;
-                var cancelToken = newCTS.Token;
-                var (result, msg, balance) = await _webService.GetBalanceInfoAsync(_addr!.Id, cancelToken);
+                var (result, msg, balance) = await _webService.GetBalanceInfoAsync(_addr!.Id, newCTS.Token);
                 DisposeToken(newCTS);
                 Microsoft.Maui.ApplicationModel.MainThread.BeginInvokeOnMainThread(() =>
                 {

@@ -82,30 +82,29 @@ public partial class CardBindingViewModel: ViewModels.Base.ViewModelBase
         // Unlike the balance page, IsBusy is set directly here, so this method is expected to
         // start on the main thread.
         IsBusy = true;
-        (WebResult result, string? msg, CardBindingDTO[]? cards) soap;
+        (WebResult result, string? msg, CardBindingDTO[]? cards) reply;
         using (CancellationTokenSource newCTS = new CancellationTokenSource(new TimeSpan(0, 0, 45)))
         {
             _tokenSource = newCTS;
-            var cancelToken = newCTS.Token;
-            soap = await _webService.SetBindingStateAsync(cardBindingId, state, cancelToken);
+            reply = await _webService.SetBindingStateAsync(cardBindingId, state, newCTS.Token);
             DisposeToken(newCTS);
         }
         Microsoft.Maui.ApplicationModel.MainThread.BeginInvokeOnMainThread(() =>
         {
             IsBusy = false;
-            switch (soap.result)
+            switch (reply.result)
             {
                 case WebResult.NeedRegistration:
                     AlertMessage = "Необходима перерегистрация!";
                     break;
                 case WebResult.NeedUpdate:
                 case WebResult.Error:
-                    AlertMessage = soap.msg;
+                    AlertMessage = reply.msg;
                     break;
                 case WebResult.OK:
                     // A successful reply with no card list means no bindings remain, so both lists
                     // are emptied.
-                    if(soap.cards == null)
+                    if(reply.cards == null)
                     {
                         for (int i = Cards.Count - 1; i >= 0; i--)
                         {
@@ -123,7 +122,7 @@ public partial class CardBindingViewModel: ViewModels.Base.ViewModelBase
                             for (int i = Cards.Count - 1; i >= 0; i--)
                             {
                                 string oldId = Cards[i].CardBindingId;
-                                if (!soap.cards.Any(cb => cb.CardBindingId == oldId))
+                                if (!reply.cards.Any(cb => cb.CardBindingId == oldId))
                                 {
                                 Cards.RemoveAt(i);
                                 _info!.CardBindings?.RemoveAt(i);                                
@@ -131,7 +130,7 @@ public partial class CardBindingViewModel: ViewModels.Base.ViewModelBase
                             }
                             // New cards are appended; existing ones keep their object and only
                             // take the new autopayment state.
-                            foreach (var card in soap.cards)
+                            foreach (var card in reply.cards)
                             {
                                 var oldCard = Cards.FirstOrDefault(cb => cb.CardBindingId == card.CardBindingId);
                                 if (oldCard == null)

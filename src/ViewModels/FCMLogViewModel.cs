@@ -63,7 +63,7 @@ public partial class FCMLogViewModel : ViewModelBase
 
     public override async Task DisappearAsync()
     {
-        WeakReferenceMessenger.Default.Unregister<NotificationSyncCompleted>((object)this);
+        WeakReferenceMessenger.Default.Unregister<NotificationSyncCompleted>(this);
 
         await base.DisappearAsync();
     }

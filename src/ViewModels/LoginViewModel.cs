@@ -179,10 +179,9 @@ namespace RalriVel.ViewModels
         [RelayCommand]
         void ValidatePhoneNumber()
         {
-            bool b = PhoneNumber.Validate();
             // Sending needs a valid number, attempts left and the 90-second pause since the last
             // request to have passed.
-            IsSendPhoneEnabled = b && _sendPhoneAttempts > 0 && DateTime.Now >= _lastPhoneQueryTime.AddSeconds(QUERY_PAUSE);
+            IsSendPhoneEnabled = PhoneNumber.Validate() && _sendPhoneAttempts > 0 && DateTime.Now >= _lastPhoneQueryTime.AddSeconds(QUERY_PAUSE);
             // Editing the number cancels code entry; OnIsCodeInputChanged then clears the entered
             // code.
             if (IsCodeInput)
@@ -192,8 +191,7 @@ namespace RalriVel.ViewModels
         [RelayCommand]
         void ValidateSMSCode()
         {
-            bool b = SmsCode.Validate();
-            IsSendSMSCodeEnabled = b && _sendSMSAttempts > 0;
+            IsSendSMSCodeEnabled = SmsCode.Validate() && _sendSMSAttempts > 0;
         }
 
         [RelayCommand]

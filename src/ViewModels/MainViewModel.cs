@@ -762,8 +762,7 @@ public partial class MainViewModel : ViewModelBase
                 else
                     foreach (var cam in barr.Cameras)
                     {
-                        HierarhicalItem c = new(barr.Id, barr, 2, parent, _addressService.GetSnapshot(cam));
-                        items.Add(c);
+                        items.Add(new(barr.Id, barr, 2, parent, _addressService.GetSnapshot(cam)));
                     }
             }
         }

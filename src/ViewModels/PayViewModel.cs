@@ -42,7 +42,7 @@ namespace RalriVel.ViewModels
 
             // Before BalanceInfo arrives this yields minPay, so the field starts at "100" and
             // already valid.
-            _paySum.Value = _paySum.Value = RecommendedSum;
+            _paySum.Value = RecommendedSum;
             _paySum.Validate();
         }
 

@@ -261,12 +261,11 @@ public abstract partial class ViewModelBase : ObservableObject, IViewModelBase, 
         var mainPage = Application.Current.MainPage;
         if (mainPage is null)
             return null;
-        var t = await MainThread.InvokeOnMainThreadAsync<string?>(async () =>
+        return await MainThread.InvokeOnMainThreadAsync<string?>(async () =>
         {
             return await mainPage.DisplayPromptAsync(title, message,
                 accept, cancel, placeholder, maxLength, keyboard, initialValue);
         });
-        return t;
     }
     public void DisplayAlert(string title, string? message, string? cancel = "OK")
     {
