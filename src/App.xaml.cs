@@ -62,12 +62,12 @@ public partial class App : Application {
                 // we can't navigate because the app is not running!
                 if (Shell.Current is null) { return; }
 
-                var cur_route = _navigationService.Route;
+                var currentRoute = _navigationService.Route;
 
                 // Routes ending in Pay, Registration or Login are left alone so a tap never
                 // interrupts a payment, sign-up or sign-in; FCMLog is skipped because it is
                 // already showing.
-                if (cur_route.EndsWith("Pay") || cur_route.EndsWith("Registration") || cur_route.EndsWith("Login") || cur_route.EndsWith("FCMLog")) {
+                if (currentRoute.EndsWith("Pay") || currentRoute.EndsWith("Registration") || currentRoute.EndsWith("Login") || currentRoute.EndsWith("FCMLog")) {
                     return;
                 }
                 _navigationService.NavigateTo("//Info/FCMLog");

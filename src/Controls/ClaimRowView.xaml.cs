@@ -22,8 +22,7 @@ public partial class ClaimRowView : ContentView
 
         // HeightRequest is read once at construction; later calls to InitializeGraphics do not
         // resize rows that already exist.
-        var height = ClaimRowHeight;
-        HeightRequest = height;
+        HeightRequest = ClaimRowHeight;
 
         _drawable = new();
         gv.Drawable = _drawable;
@@ -170,9 +169,8 @@ public partial class ClaimRowView : ContentView
 
             canvas.Font = font;
 
-            var realY = dirtyRect.Top;
             var x = _width0;
-            var y = realY;
+            var y = dirtyRect.Top;
 
             // A header row shows only the date, centred across the whole width, with no icons.
             if (item.IsHeader)
@@ -187,10 +185,10 @@ public partial class ClaimRowView : ContentView
             x = _width0;
 
             canvas.FontSize = _fontSize1;
-            var subColor = isDark
+            var stateColor = isDark
                 ? item.State switch { ClaimState.Cancelled => _cancelDark, ClaimState.Active => _activeDark, _ => _defaultDark }
                 : item.State switch { ClaimState.Cancelled => _cancelLight, ClaimState.Active => _activeLight, _ => _defaultLight };
-            canvas.FontColor = subColor;
+            canvas.FontColor = stateColor;
             canvas.DrawString(item.Created.ToString("HH:mm"), x, y, _width1, _height1, HorizontalAlignment.Left, VerticalAlignment.Center);
             // An OutOfTime row has its time and plate struck through in the state colour.
             var isOutOfTime = item.State == ClaimState.OutOfTime;
@@ -198,7 +196,7 @@ public partial class ClaimRowView : ContentView
 
             if (isOutOfTime)
             {
-                canvas.StrokeColor = subColor;
+                canvas.StrokeColor = stateColor;
                 canvas.StrokeSize = 1;
                 canvas.DrawLine(x, lineY, x + _timeWidth, lineY);
             }
@@ -237,9 +235,9 @@ public partial class ClaimRowView : ContentView
                 y = 0;
                 canvas.DrawString(text, x, y, width - x - _pad1, _height1, HorizontalAlignment.Right, VerticalAlignment.Center, TextFlow.ClipBounds);
             }
-            string? textGlyph, subGlyph;
+            string? stateGlyph, subGlyph;
 
-            textGlyph = item.State switch
+            stateGlyph = item.State switch
             {
                 ClaimState.Active => _activeGlyph,
                 ClaimState.Waiting => _waitGlyph,
@@ -254,16 +252,16 @@ public partial class ClaimRowView : ContentView
                 _ => null
             };
             // States and subtypes without a glyph leave the icon columns empty.
-            if (textGlyph == null && subGlyph == null) return;
+            if (stateGlyph == null && subGlyph == null) return;
 
 
             y = 0;
             x = 0;
             canvas.Font = new Microsoft.Maui.Graphics.Font(_fontIconName, 400, FontStyleType.Normal);
             canvas.FontSize = _fontSize1;
-            canvas.FontColor = subColor;
+            canvas.FontColor = stateColor;
 
-            if (textGlyph != null) canvas.DrawString(textGlyph, x, y, _width0, _height1, HorizontalAlignment.Center, VerticalAlignment.Center);
+            if (stateGlyph != null) canvas.DrawString(stateGlyph, x, y, _width0, _height1, HorizontalAlignment.Center, VerticalAlignment.Center);
 
             if (subGlyph != null)
             {

@@ -247,8 +247,7 @@ public partial class SnapshotView : ContentView
                 // White with alpha 180 out of 255, so the icon is translucent over the snapshot.
                 canvas.FontColor = new Color(255, 255, 255, 180);
                 canvas.FontSize = 22;
-                var ch = "\ue039";
-                canvas.DrawString(ch, 0, 0, dirtyRect.Width, dirtyRect.Height, HorizontalAlignment.Center, VerticalAlignment.Center);
+                canvas.DrawString("\ue039", 0, 0, dirtyRect.Width, dirtyRect.Height, HorizontalAlignment.Center, VerticalAlignment.Center);
             }
             catch { }
         }

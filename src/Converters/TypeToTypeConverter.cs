@@ -49,11 +49,11 @@ public class TypeToTypeConverter<TSource, TTarget> : IValueConverter
 		}
 
 		// A value that is not a TSource, including null, gives DefaultValue.
-		if (value is TSource k1)
+		if (value is TSource key)
 		{
-			if (_dictionary.TryGetValue(k1, out var s))
+			if (_dictionary.TryGetValue(key, out var result))
 			{
-				return s;
+				return result;
 			}
 		}
 

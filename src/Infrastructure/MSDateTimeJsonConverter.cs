@@ -22,8 +22,8 @@ internal class MSDateTimeJsonConverter : JsonConverter<DateTime>
         // Substring drops "/Date(" (6 chars) and ")/" (2). Example: "/Date(86400000)/" gives
         // 1970-01-02 00:00 with Unspecified kind. A suffixed offset such as "+0300" fails to parse
         // and falls through to the default converter.
-        if (value.StartsWith("/Date(") && value.EndsWith(")/") && long.TryParse(value.Substring(6, value.Length - 8), out long js)) {
-            return zero.AddMilliseconds(js);
+        if (value.StartsWith("/Date(") && value.EndsWith(")/") && long.TryParse(value.Substring(6, value.Length - 8), out long milliseconds)) {
+            return zero.AddMilliseconds(milliseconds);
         }
         return s_defaultConverter.Read(ref reader, typeToConvert, options);
     }

@@ -19,30 +19,30 @@ public partial class ClaimView : ContentPageBase {
             if (BindingContext is ClaimViewModel vm && vm.SendPinEnabled) {
                 string resAct = await DisplayActionSheet("Переслать пин-код заявки", "Отмена", null,
                     "СМС", "Viber", "WhatsApp", "Telegram", "Копировать");
-                string Text = vm.SendPinText;
+                string pinText = vm.SendPinText;
                 // The PIN text goes into a URI query for the messenger apps, so it is URL-encoded;
                 // SMS and clipboard receive the raw text.
-                string t = System.Net.WebUtility.UrlEncode(Text);
+                string encodedText = System.Net.WebUtility.UrlEncode(pinText);
                 bool ok = true;
                 try {
                     if (resAct == "СМС") {
                         // An empty recipient list leaves the user to pick the recipient in the SMS
                         // composer.
-                        var message = new SmsMessage(Text, new string[0]);
+                        var message = new SmsMessage(pinText, new string[0]);
                         await Sms.Default.ComposeAsync(message);
                     } else if (resAct == "Viber") {
-                        var uri = new Uri("viber://forward?text=" + t);
+                        var uri = new Uri("viber://forward?text=" + encodedText);
                         // Throws if no app handles the scheme; the catch below turns that into the
                         // warning alert.
                         await Launcher.Default.OpenAsync(uri);
                     } else if (resAct == "WhatsApp") {
-                        var uri = new Uri("whatsapp://send?text=" + t);
+                        var uri = new Uri("whatsapp://send?text=" + encodedText);
                         await Launcher.Default.OpenAsync(uri);
                     } else if (resAct == "Telegram") {
-                        var uri = new Uri("tg://msg?text=" + t);
+                        var uri = new Uri("tg://msg?text=" + encodedText);
                         await Launcher.Default.OpenAsync(uri);
                     } else if (resAct == "Копировать") {
-                        await Clipboard.Default.SetTextAsync(Text);
+                        await Clipboard.Default.SetTextAsync(pinText);
                     }
                 } catch {
                     ok = false;
