@@ -7,7 +7,7 @@ using RalriVel.Validations;
 namespace RalriVel.Tests;
 
 /// <summary>
-/// The rules the jobs rest on, through the first commit's own code.
+/// The rules the app rests on: validation, dates, camera passwords, barrier order.
 /// </summary>
 public class RulesTests
 {
