@@ -10,7 +10,7 @@ namespace RalriVel
     public static class DictionaryExtensions
     {
         /// <summary>
-        /// Returns <paramref name="key">key</paramref> for all cases of resources in Maui.
+        /// Returns the value of <paramref name="key">key</paramref> for all cases of resources in Maui.
         /// </summary>
         public static T Get<T>(this ResourceDictionary resources, string key)
         {
