@@ -56,7 +56,7 @@ public class AddressService : IAddressService
 
         List<Address> list = null;
         Dictionary<int, Address> dict = null;
-        // The UserData property holds the last address JSON from the server; the same key is written in
+        // UserData holds the last address JSON from the server; the same key is written in
         // QueryAddressesAsync.
         string addrJson = storage.GetProperty((int)AppPropertyInd.UserData)?.StringValue;
         if (!string.IsNullOrEmpty(addrJson))
