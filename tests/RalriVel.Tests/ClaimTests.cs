@@ -292,10 +292,10 @@ public class ClaimTests
 
     public class FakeWeb : DispatchProxy
     {
-        public DateTime BeginTime;
+        public double SecondsToBegin;
 
         protected override object? Invoke(MethodInfo? method, object?[]? args)
-            => Task.FromResult((WebResult.OK, "Создана", new Claim { Id = 900, Created = DateTime.UtcNow, BeginTime = BeginTime }));
+            => Task.FromResult((WebResult.OK, "Создана", new Claim { Id = 900, Created = DateTime.UtcNow, BeginTime = DateTime.UtcNow.AddSeconds(SecondsToBegin) }));
     }
 
     [Fact]
@@ -309,7 +309,7 @@ public class ClaimTests
         WeakReferenceMessenger.Default.Register<BlockingCollection<string>, ClaimNewCompleted>(messages, (r, m) => r.Add(m.Value.Message));
         string After(int seconds)
         {
-            ((FakeWeb)(object)web).BeginTime = DateTime.UtcNow.AddSeconds(seconds + 0.5);
+            ((FakeWeb)(object)web).SecondsToBegin = seconds + 0.5;
             service.CreateClaim(201, ClaimSubtype.Pin, "");
             return messages.Take();
         }
